@@ -1,0 +1,7 @@
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public class ExchangeCalendarLoaderPluginConstants
+{
+    public const string TimelineTypeName = "ManicTime/ExchangeCalendar";
+    public const string SourceTypeName = "ManicTime/ExchangeCalendar";
+}

@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.TimeProviders;
+using JumpList;
+using JumpList.Automatic;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using DocumentInfo = ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo;
+
+namespace Plugins.CustomTitle;
+
+public class JumpListRecentFileRetriever
+{
+  private readonly TimeSpan ageLimit;
+  private readonly TimeSpan newJumpListsAgeLimit;
+  private readonly string[] additionalFileFormats;
+  private readonly LruCache<int, string> lruCache;
+  private readonly object lockObject;
+  private readonly Dictionary<string, AutomaticDestinationWithTimestamp> automaticDestinationsCache;
+  private bool initialized;
+
+  public bool IsEnabled { get; private set; }
+
+  public void SetIsEnabled(bool enabled)
+  {
+    IsEnabled = enabled;
+    if (!enabled)
+      return;
+    EnsureInitialized();
+  }
+
+  private (string? title, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
+    string applicationNamePartToMatch)
+  {
+    CheckAutomaticDestinations();
+    return GetMostRecentlyModifiedDocumentWithTitle(
+      applicationNamePartToMatch,
+      automaticDestinationsCache.Values.ToArray());
+  }
+
+  private (string? title, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
+    AutomaticDestinationWithTimestamp oldestDestinationUpdate,
+    string applicationNamePartToMatch)
+  {
+    CheckAutomaticDestinations(oldestDestinationUpdate);
+    (string? title, string? filePath, DateTimeOffset? timestamp) modifiedDocumentWithTitle =
+      GetMostRecentlyModifiedDocumentWithTitle(
+        applicationNamePartToMatch,
+        oldestDestinationUpdate);
+    return !modifiedDocumentWithTitle.IsNull()
+      ? modifiedDocumentWithTitle
+      : GetMostRecentlyModifiedDocumentWithTitle(applicationNamePartToMatch);
+  }
+
+  private AutomaticDestinationWithTimestamp? GetLastOldestDestinationUpdate(int windowHandle)
+  {
+    string? file = lruCache.GetValueOrDefault(windowHandle);
+    return file is null ? null : automaticDestinationsCache.GetValueOrDefault(file);
+  }
+
+  private (string? title, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
+    string applicationNamePartToMatch,
+    params AutomaticDestinationWithTimestamp?[] oldestAllowedDestinationUpdates)
+  {
+    (string title, string file, DateTimeOffset timestamp, string applicationId)?[] array = oldestAllowedDestinationUpdates
+      .SelectMany(d => d!.AutomaticDestination.DestListEntries.Select(e => new
+      {
+        destListEntry = e,
+        applicationId = d.AutomaticDestination.AppId.AppId
+      })).Where(anon => anon.destListEntry.Path.Contains(applicationNamePartToMatch, StringComparison.OrdinalIgnoreCase)).Select(anon =>
+      {
+        try
+        {
+          return (anon.destListEntry.Path, Path.GetFileName(anon.destListEntry.Path), anon.destListEntry.LastModified,
+            anon.applicationId);
+        }
+        catch (Exception ex)
+        {
+          return ((string path, string file, DateTimeOffset lastModified, string applicationId)?)null;
+        }
+      }).Where(t => t is not null).OrderByDescending(t => t!.Value.Item3).ToArray();
+    (string title, string file, DateTimeOffset timestamp, string applicationId)? nullable = array.FirstOrDefault(t =>
+      IsDirectChild(t!.Value.file, applicationNamePartToMatch));
+    string? valueOrDefault1 = nullable?.applicationId;
+    string? valueOrDefault2 = nullable?.title;
+    DateTimeOffset? nullable1;
+    if (!nullable.HasValue)
+    {
+      nullable1 = new DateTimeOffset?();
+    }
+    else
+    {
+      (string title, string file, DateTimeOffset timestamp, string applicationId)? valueOrDefault3 = nullable;
+      nullable1 = new DateTimeOffset?(valueOrDefault3.GetValueOrDefault().timestamp);
+    }
+
+    return (valueOrDefault1, valueOrDefault2, nullable1);
+  }
+
+  internal static bool IsDirectChild(string? fileName, string applicationNamePartToMatch)
+  {
+    if (string.IsNullOrEmpty(fileName))
+      return false;
+    if (!fileName.StartsWith(applicationNamePartToMatch, StringComparison.OrdinalIgnoreCase))
+      return false;
+    string str = fileName.Substring(applicationNamePartToMatch.Length);
+    if (str.StartsWith("-") && str.LastIndexOf(' ') == str.IndexOf(' '))
+    {
+      return true;
+    }
+    return str == string.Empty;
+  }
+
+  private bool OlderThanOfInterest(AutomaticDestinationWithTimestamp ajl)
+  {
+    return ajl.Timestamp < Clock.System.DateTimeToday().Subtract(ageLimit);
+  }
+
+  private bool NewerThanOfInterest(JumpListFileInfo fileInfo)
+  {
+    return fileInfo.LastWriteTime > Clock.System.DateTimeToday().Subtract(ageLimit) &&
+           !additionalFileFormats.Contains(fileInfo.FileName);
+  }
+
+  private void CheckAutomaticDestinations(AutomaticDestinationWithTimestamp? list = null)
+  {
+    JumpListFileInfo[] sourceInformation =
+      GetSourceInformation(list?.AutomaticDestination.SourceFile);
+    foreach (JumpListFileInfo p in sourceInformation)
+    {
+      AutomaticDestinationWithTimestamp? withTimestamp =
+        automaticDestinationsCache.GetValueOrDefault(p.FileName);
+      if (withTimestamp != null && p.LastWriteTime <= withTimestamp.Timestamp)
+        continue;
+      AutomaticDestination automaticDestination =
+        JumpList.JumpList.LoadAutoJumplist(p.FilePath);
+      automaticDestinationsCache[p.FileName] = new AutomaticDestinationWithTimestamp(
+        automaticDestination,
+        p.LastWriteTime);
+    }
+
+    string[] array = automaticDestinationsCache.Values.Where(OlderThanOfInterest)
+      .Select(d => d.AutomaticDestination.AppId.AppId).ToArray();
+    for (int index = 0; index < array.Length; ++index)
+    {
+      string appId = array[index];
+      automaticDestinationsCache.Remove(appId);
+    }
+  }
+
+  private JumpListFileInfo[] GetSourceInformation(string? updatedFilePath)
+  {
+    if (updatedFilePath != null)
+    {
+      var fileInfo = new FileInfo(updatedFilePath);
+      JumpListFileInfo jumpListFileInfo = JumpListFileInfo.Create(updatedFilePath, fileInfo.LastWriteTime);
+      return new JumpListFileInfo[1] { jumpListFileInfo };
+    }
+
+    return new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        "Microsoft\\Windows\\Recent\\AutomaticDestinations")).GetFiles("*.*")
+      .Select(fi => JumpListFileInfo.Create(fi.FullName, fi.LastWriteTime))
+      .Where(NewerThanOfInterest).ToArray();
+  }
+
+  private void EnsureInitialized()
+  {
+    lock (lockObject)
+    {
+      if (initialized)
+        return;
+      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+      initialized = true;
+    }
+  }
+
+  public JumpListRecentFileRetriever()
+  {
+    ageLimit = TimeSpan.FromDays(7.0);
+    newJumpListsAgeLimit = TimeSpan.FromHours(7.0);
+    additionalFileFormats = new string[2] { "f01b4d95cf55d32a", "f01b4d95cf55d32b" };
+    automaticDestinationsCache =
+      new Dictionary<string, AutomaticDestinationWithTimestamp>();
+    TimeSpan? valueExpirationTime = new TimeSpan?(TimeSpan.FromHours(1.0));
+    lruCache = new LruCache<int, string>(new int?(20), valueExpirationTime);
+    lockObject = new object();
+  }
+
+  internal class JumpListFileInfo
+  {
+    public string FilePath { get; }
+
+    public string FileName { get; }
+
+    public DateTime LastWriteTime { get; }
+
+    public JumpListFileInfo(
+      string filePath,
+      string fileName,
+      DateTime lastWriteTime)
+    {
+      FilePath = filePath;
+      FileName = fileName;
+      LastWriteTime = lastWriteTime;
+    }
+
+    public static JumpListFileInfo Create(
+      string filePath,
+      DateTime lastWriteTime)
+    {
+      return new JumpListFileInfo(filePath,
+        Path.GetFileNameWithoutExtension(filePath), lastWriteTime);
+    }
+  }
+}
