@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.TimeProviders;
 using JumpList;
 using JumpList.Automatic;
@@ -53,6 +54,34 @@ public class JumpListRecentFileRetriever
     return !modifiedDocumentWithTitle.IsNull()
       ? modifiedDocumentWithTitle
       : GetMostRecentlyModifiedDocumentWithTitle(applicationNamePartToMatch);
+  }
+
+  /// <summary>
+  /// The full path of the most recently used file whose name starts with <paramref name="applicationNamePartToMatch" />,
+  /// from the jump list last found for <paramref name="windowHandle" />, else from all of them;
+  /// cached is false while that entry is older than the new jump lists' age limit, so the host asks again.
+  /// </summary>
+  public (string? path, bool cached) GetRecentFilePathDocument(string applicationNamePartToMatch, int windowHandle)
+  {
+    lock (lockObject)
+    {
+      try
+      {
+        AutomaticDestinationWithTimestamp? lastUpdate = GetLastOldestDestinationUpdate(windowHandle);
+        (string? title, string? filePath, DateTimeOffset? timestamp) document = lastUpdate is null
+          ? GetMostRecentlyModifiedDocumentWithTitle(applicationNamePartToMatch)
+          : GetMostRecentlyModifiedDocumentWithTitle(lastUpdate, applicationNamePartToMatch);
+        if (document.IsNull())
+          return (null, true);
+        lruCache.Set(windowHandle, document.title!);
+        return (document.filePath, document.timestamp > Clock.System.Now.Subtract(newJumpListsAgeLimit));
+      }
+      catch (Exception ex)
+      {
+        ApplicationLog.WriteError(ex);
+        return (null, true);
+      }
+    }
   }
 
   private AutomaticDestinationWithTimestamp? GetLastOldestDestinationUpdate(int windowHandle)
@@ -214,5 +243,13 @@ public class JumpListRecentFileRetriever
       return new JumpListFileInfo(filePath,
         Path.GetFileNameWithoutExtension(filePath), lastWriteTime);
     }
+  }
+}
+
+internal static class DocumentWithTitleExtensions
+{
+  public static bool IsNull(this (string? title, string? filePath, DateTimeOffset? timestamp) document)
+  {
+    return document.title is null && document.filePath is null && document.timestamp is null;
   }
 }

@@ -1,0 +1,115 @@
+// Stand-in for the host: its part of loading a plug-in. For a plug-in assembly it makes the service
+// configurators with the plug-in's context, lets them fill a service collection beside the host's own
+// services, creates the [Plugin] classes from the built provider and, when it stops, disposes them.
+// It also makes the host's calls into what the plug-ins registered.
+using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
+{
+    public class LoadedPlugin
+    {
+        public LoadedPlugin(string name, PluginContext context, ServiceProvider services, IReadOnlyList<object> plugins)
+        {
+            Name = name;
+            Context = context;
+            Services = services;
+            Plugins = plugins;
+        }
+
+        public string Name { get; }
+
+        public PluginContext Context { get; }
+
+        public ServiceProvider Services { get; }
+
+        public IReadOnlyList<object> Plugins { get; }
+    }
+
+    public sealed class PluginHost : IDisposable
+    {
+        readonly string _rootDir;
+        readonly List<LoadedPlugin> _loaded = new List<LoadedPlugin>();
+
+        /// <param name="rootDir">The folder under which each plug-in gets its content folder (Content/name) and the host its data folder (Data).</param>
+        public PluginHost(string rootDir, IDictionary<string, object> settings = null)
+        {
+            _rootDir = Path.GetFullPath(rootDir);
+            Settings = new GlobalAppSettings(Path.Combine(_rootDir, "Data"), settings);
+        }
+
+        public GlobalAppSettings Settings { get; }
+
+        public IReadOnlyList<LoadedPlugin> Plugins => _loaded;
+
+        public LoadedPlugin Load(Assembly assembly)
+        {
+            var name = assembly.GetName().Name;
+            var context = new PluginContext(Path.GetDirectoryName(assembly.Location), Path.Combine(_rootDir, "Content", name));
+            var types = GetLoadableTypes(assembly);
+
+            var services = new ServiceCollection();
+            services.AddSingleton(context);
+            services.AddSingleton(Settings);
+            services.AddLogging();
+            foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            {
+                var configurator = type.GetConstructor(new[] { typeof(PluginContext) }) != null
+                    ? Activator.CreateInstance(type, context)
+                    : Activator.CreateInstance(type);
+                ((IServiceConfigurator)configurator).ConfigureServices(services);
+            }
+
+            var provider = services.BuildServiceProvider();
+            var plugins = types
+                .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
+                .Select(t => ActivatorUtilities.CreateInstance(provider, t))
+                .ToList();
+            var loaded = new LoadedPlugin(name, context, provider, plugins);
+            _loaded.Add(loaded);
+            return loaded;
+        }
+
+        /// <summary>The types of an assembly that load here; those whose base class (a WPF one) can't load are left out.</summary>
+        public static Type[] GetLoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null).ToArray();
+            }
+        }
+
+        public IEnumerable<T> GetServices<T>() => _loaded.SelectMany(p => p.Services.GetServices<T>());
+
+        /// <summary>Asks the registered document retrievers in their call order; the first document given wins.</summary>
+        public DocumentInfo GetDocument(ApplicationInfo application)
+        {
+            foreach (var retriever in GetServices<IDocumentRetreiver>()
+                         .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0))
+            {
+                var document = retriever.GetDocument(application);
+                if (document != null)
+                    return document;
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            foreach (var loaded in _loaded)
+            {
+                foreach (var plugin in loaded.Plugins.OfType<IDisposable>())
+                    plugin.Dispose();
+                loaded.Services.Dispose();
+            }
+            _loaded.Clear();
+        }
+    }
+}
