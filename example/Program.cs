@@ -3,15 +3,19 @@
 using System.Reflection;
 using System.Text.Json;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Common.ApplicationTracking.DocumentTracking;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 
-const string Usage = @"usage: example [--root <folder>] [--settings <file.json>] [--set <name>=<value>]... <verb> ...
+const string Usage = @"usage: example [--root <folder>] [--settings <file.json>] [--set <name>=<value>]... [--desktop <file.json>] <verb> ...
   plugins                                       what each loaded plug-in registered
   document <process> <window title> [<window handle> <process id>]
-                                                the document that the registered retrievers give";
+                                                the document that the registered retrievers give
+  status <process> <major version> <window handle>
+                                                the application status that the registered providers give";
 
-string[] pluginAssemblies = { "Plugins.CustomTitle" };
+string[] pluginAssemblies = { "Plugins.CustomTitle", "Plugins.Brave" };
 
 var root = Path.Combine(Environment.CurrentDirectory, "host");
 var settings = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -23,6 +27,8 @@ for (int i = 0; i < args.Length; i++)
     else if (args[i] == "--settings" && i + 1 < args.Length)
         foreach (var property in JsonDocument.Parse(File.ReadAllText(args[++i])).RootElement.EnumerateObject())
             settings[property.Name] = ToValue(property.Value);
+    else if (args[i] == "--desktop" && i + 1 < args.Length)
+        UIAComWrapper.Desktop.Load(args[++i]);
     else if (args[i] == "--set" && i + 1 < args.Length && args[i + 1].Contains('='))
     {
         var pair = args[++i].Split('=', 2);
@@ -52,6 +58,10 @@ switch (rest[0])
                 Console.WriteLine($"  plugin: {instance.GetType().FullName}");
             foreach (var retriever in plugin.Services.GetServices<IDocumentRetreiver>())
                 Console.WriteLine($"  document retriever: {retriever.GetType().FullName} (call order {retriever.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder})");
+            foreach (var retriever in plugin.Services.GetServices<IAutomationDocumentRetreiver>())
+                Console.WriteLine($"  automation document retriever: {retriever.GetType().FullName}");
+            foreach (var provider in plugin.Services.GetServices<IApplicationStatusProvider>())
+                Console.WriteLine($"  application status provider: {provider.GetType().FullName}");
         }
         return 0;
 
@@ -67,6 +77,12 @@ switch (rest[0])
         Console.WriteLine(document == null
             ? "no document"
             : $"group: {document.DocumentGroupName}\nname: {document.DocumentName}\ntype: {document.DocumentType}");
+        return 0;
+
+    case "status" when rest.Count == 4:
+        var status = host.GetApplicationStatus(
+            new ActiveProcess { ProcessName = rest[1], ProductMajorPart = int.Parse(rest[2]) }, (nint)long.Parse(rest[3]));
+        Console.WriteLine(status?.ToString() ?? "no status");
         return 0;
 
     default:

@@ -89,3 +89,11 @@ namespace Finkit.ManicTime.Shared.TimeProviders
         public DateTime DateTimeToday() => DateTime.Today;
     }
 }
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class ObjectExtensions
+    {
+        public static bool IsAnyOf<T>(this T value, params T[] values) => values.Contains(value);
+    }
+}

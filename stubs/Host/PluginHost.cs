@@ -4,8 +4,11 @@
 // It also makes the host's calls into what the plug-ins registered.
 using System.Reflection;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Common.ApplicationTracking.DocumentTracking;
 using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
@@ -88,7 +91,10 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 
         public IEnumerable<T> GetServices<T>() => _loaded.SelectMany(p => p.Services.GetServices<T>());
 
-        /// <summary>Asks the registered document retrievers in their call order; the first document given wins.</summary>
+        /// <summary>
+        /// Asks the registered document retrievers in their call order, then, for the window, the automation
+        /// retrievers; the first document given wins.
+        /// </summary>
         public DocumentInfo GetDocument(ApplicationInfo application)
         {
             foreach (var retriever in GetServices<IDocumentRetreiver>()
@@ -98,8 +104,14 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
                 if (document != null)
                     return document;
             }
-            return null;
+            return AutomationDocumentHandler.GetDocument(GetServices<IAutomationDocumentRetreiver>(), application.WindowHandle);
         }
+
+        /// <summary>The status that the first registered provider that knows the process gives.</summary>
+        public ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle) =>
+            GetServices<IApplicationStatusProvider>()
+                .Select(provider => provider.GetApplicationStatus(process, windowHandle))
+                .FirstOrDefault(status => status != null);
 
         public void Dispose()
         {
