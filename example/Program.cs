@@ -1,7 +1,9 @@
 // The start: does the host's part and no more. It loads the plug-ins through the stand-in host,
 // makes the one host call that the command line names and prints the result.
+using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Common.ApplicationTracking.DocumentTracking;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
@@ -13,9 +15,12 @@ const string Usage = @"usage: example [--root <folder>] [--settings <file.json>]
   document <process> <window title> [<window handle> <process id>]
                                                 the document that the registered retrievers give
   status <process> <major version> <window handle>
-                                                the application status that the registered providers give";
+                                                the application status that the registered providers give
+  dayview <timeline file> <from> <to>           the day view that the loader registered for the timeline's type gives
+  activities <timeline file> <first day> <last day>
+                                                the activities that the fetcher registered for the timeline's type gives";
 
-string[] pluginAssemblies = { "Plugins.CustomTitle", "Plugins.Brave" };
+string[] pluginAssemblies = { "Plugins.CustomTitle", "Plugins.Brave", "ClientPlugins.Timelines.ExchangeCalendar" };
 
 var root = Path.Combine(Environment.CurrentDirectory, "host");
 var settings = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -45,8 +50,13 @@ if (rest.Count == 0)
 }
 
 using var host = new PluginHost(root, settings);
+var registered = new Dictionary<string, List<string>>();
 foreach (var name in pluginAssemblies)
+{
+    var before = Registrations().ToHashSet();
     host.Load(Assembly.Load(name));
+    registered[name] = Registrations().Where(r => !before.Contains(r)).ToList();
+}
 
 switch (rest[0])
 {
@@ -62,6 +72,8 @@ switch (rest[0])
                 Console.WriteLine($"  automation document retriever: {retriever.GetType().FullName}");
             foreach (var provider in plugin.Services.GetServices<IApplicationStatusProvider>())
                 Console.WriteLine($"  application status provider: {provider.GetType().FullName}");
+            foreach (var registration in registered[plugin.Name])
+                Console.WriteLine("  " + registration);
         }
         return 0;
 
@@ -85,9 +97,55 @@ switch (rest[0])
         Console.WriteLine(status?.ToString() ?? "no status");
         return 0;
 
+    case "dayview" when rest.Count == 4:
+    case "activities" when rest.Count == 4:
+        var timeline = LoadTimeline(rest[1]);
+        var from = DateTime.Parse(rest[2], CultureInfo.InvariantCulture);
+        var to = DateTime.Parse(rest[3], CultureInfo.InvariantCulture);
+        try
+        {
+            var activities = rest[0] == "dayview"
+                ? host.LoadDayView(timeline, from, to).Activities
+                : host.FetchActivities(timeline, from, to).ToArray();
+            foreach (var activity in activities)
+                Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm}  {activity.EndTime:yyyy-MM-dd HH:mm}  {activity.DisplayName}  " +
+                                  $"[{activity.Group?.DisplayName} #{activity.Group?.Color:X6}]{(activity.IsActive ? "" : "  inactive")}");
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("error: " + ex.GetBaseException().Message);
+            return 1;
+        }
+
     default:
         Console.Error.WriteLine(Usage);
         return 2;
+}
+
+// what the host's registries hold
+IEnumerable<string> Registrations() =>
+    host.TimelineTypes.TimelineTypes.Keys.Select(k => "timeline type: " + k)
+        .Concat(host.TimelineTypes.TimelineFactories.Keys.Select(k => "timeline factory: " + k))
+        .Concat(host.TimelineTypes.EntityFactories.Keys.Select(k => "activity type: " + k))
+        .Concat(host.SourceTypes.SourceTypes.Values.Select(t => $"source type: {t.Name} (icon {t.Icon32Path})"))
+        .Concat(host.SourceTypes.AddTimelineViewModelFactories.Keys.Select(k => "add-timeline wizard: " + k))
+        .Concat(host.SourceTypes.DayViewLoaders.Select(l => $"day view loader: {l.Key} ({l.Value.GetType().FullName})"))
+        .Concat(host.SourceTypes.ActivityFetchers.Select(f => $"activity fetcher: {f.Key} ({f.Value.GetType().FullName})"));
+
+// a timeline file: { "type": "...", "displayName": "...", "properties": { ... } }, made by the factory registered for its type
+Timeline LoadTimeline(string path)
+{
+    using var file = JsonDocument.Parse(File.ReadAllText(path));
+    var type = file.RootElement.GetProperty("type").GetString();
+    var timeline = host.TimelineTypes.Create(type, type);
+    if (file.RootElement.TryGetProperty("displayName", out var displayName))
+        timeline.DisplayName = displayName.GetString();
+    if (file.RootElement.TryGetProperty("timelineKey", out var timelineKey))
+        timeline.TimelineKey = timelineKey.GetString();
+    foreach (var property in file.RootElement.GetProperty("properties").EnumerateObject())
+        timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
+    return timeline;
 }
 
 static object ToValue(JsonElement value) => value.ValueKind switch

@@ -44,10 +44,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var startTime = shift.ShiftTimeStampBackwards(startDate - 1);
             var endTime = shift.ShiftTimeStampBackwards(endDate);
 
-            DateTime startTimeUtc = startTime.ToUniversalTime().DateTime;
-            DateTime endTimeUtc = endTime.ToUniversalTime().DateTime;
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
-            var events = ExchangeCalendarPlugin.GetCalendarEventsSync(_office365CalenderService, _credentials, startTimeUtc, endTimeUtc);
+            var events = ExchangeCalendarImporter.GetEvents(exchangeTimeline, groupFactory, activityFactory, startTime.LocalDateTime, endTime.LocalDateTime,
+                _office365CalenderService, _iIpe.Decrypt, (TimeSpan)shift);
 
             var sortedEvents = events.OrderByDescending(a => a.EndTime);
 

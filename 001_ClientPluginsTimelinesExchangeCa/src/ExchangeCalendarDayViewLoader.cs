@@ -50,10 +50,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         Func<Group> defaultGroup = () => _timelineEntityFactory.Create<Group>(timeline);
                         Func<Activity> defaultActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
-                        DateTime startTimeUtc = fromLocalTime.ToUniversalTime();
-                        DateTime endTimeUtc = toLocalTime.ToUniversalTime();
+                        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeTimeline.AccessToken != null)
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
-                        var events = ExchangeCalendarPlugin.GetCalendarEventsSync(_office365CalenderService, _credentials, startTimeUtc, endTimeUtc);
+                        var events = ExchangeCalendarImporter.GetEvents(exchangeTimeline, defaultGroup, defaultActivity, fromLocalTime, toLocalTime,
+                            _office365CalenderService, _iIpe.Decrypt, (TimeSpan)new DayStartShift(_globalAppSettings));
                         var activities = events.ToArray();
 
                         timelineActivityMap[kv.Key] = new DayViewLoadResult(activities, new Folder[0], null);

@@ -163,6 +163,7 @@ public static class ExchangeCalendarImporter
             var item = items[i];
 
             if (item.IsAllDayEvent && (@from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime())) continue;
+            if (!item.IsAllDayEvent && (item.End.ToClockLocalTime() <= from || item.Start.ToClockLocalTime() >= to)) continue;
 
             var activity = getNewActivity();
 

@@ -47,6 +47,18 @@ public class ExchangeCalendarTimeline : Timeline
 		set => Properties[nameof(SelectedCalendars)] = value;
 	}
 
+	public string Email
+	{
+		get => GetPropertyValueOrDefault<string>(nameof(Email));
+		set => Properties[nameof(Email)] = value;
+	}
+
+	public string Password
+	{
+		get => GetPropertyValueOrDefault<string>(nameof(Password));
+		set => Properties[nameof(Password)] = value;
+	}
+
 	public ExchangeCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
 	{
 	}

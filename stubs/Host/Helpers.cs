@@ -1,6 +1,41 @@
-// Stand-in for the host: its shared helpers (file access with retries, a bounded cache, the clock).
+// Stand-in for the host: its shared helpers (file access with retries, a bounded cache, the clock,
+// work off the caller's thread, colours, dates, collections, activity descriptions).
+using System.Globalization;
+using System.IO;
+
 namespace Finkit.ManicTime.Shared.Helpers
 {
+    public static class ThreadHelper
+    {
+        public static void QueueUserWorkItem(Action work) => ThreadPool.QueueUserWorkItem(_ => work());
+    }
+
+    /// <summary>Colours as the host keeps them: RGB 0xRRGGBB, or ARGB 0xAARRGGBB, from "#RRGGBB" text.</summary>
+    public static class ColorHelper
+    {
+        public static int RgbValuesToColor(int red, int green, int blue) => (red << 16) | (green << 8) | blue;
+
+        public static int ToRgb(string color) => int.Parse(color.TrimStart('#'), NumberStyles.HexNumber) & 0xFFFFFF;
+
+        public static int ToArgb(string color) => unchecked((int)0xFF000000) | ToRgb(color);
+    }
+
+    public static class SharedDateTimeHelper
+    {
+        public static string FormatIso8601(DateTimeOffset time) => time.ToString("o", CultureInfo.InvariantCulture);
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+
     public static class IOHelper
     {
         /// <summary>Runs <paramref name="action"/>, trying again a few times while the file is busy.</summary>
@@ -95,5 +130,20 @@ namespace Finkit.ManicTime.Shared
     public static class ObjectExtensions
     {
         public static bool IsAnyOf<T>(this T value, params T[] values) => values.Contains(value);
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
+{
+    /// <summary>What reports and tooltips show of a plug-in's activity: its name, and the description where that adds to it.</summary>
+    public static class ActivityReportActivityDisplayExtensions
+    {
+        public static string GetPluginTooltipDescription(this string displayName, string description) =>
+            string.IsNullOrEmpty(description) || (displayName ?? "").Contains(description)
+                ? displayName
+                : displayName + Environment.NewLine + description;
+
+        public static string GetPluginDetailsDescription(this string displayName, string description) =>
+            string.IsNullOrEmpty(description) || (displayName ?? "").Contains(description) ? displayName : description;
     }
 }

@@ -2,9 +2,21 @@
 // configurators with the plug-in's context, lets them fill a service collection beside the host's own
 // services, creates the [Plugin] classes from the built provider and, when it stops, disposes them.
 // It also makes the host's calls into what the plug-ins registered.
+using System.IO;
 using System.Reflection;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Iteration;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.ApplicationTracking.DocumentTracking;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -46,18 +58,31 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 
         public GlobalAppSettings Settings { get; }
 
+        public TimelineTypeRegistry TimelineTypes { get; } = new TimelineTypeRegistry();
+
+        public SourceTypeRegistry SourceTypes { get; } = new SourceTypeRegistry();
+
+        public TimelinesMessageClient TimelinesMessageClient { get; } = new TimelinesMessageClient();
+
         public IReadOnlyList<LoadedPlugin> Plugins => _loaded;
 
         public LoadedPlugin Load(Assembly assembly)
         {
             var name = assembly.GetName().Name;
-            var context = new PluginContext(Path.GetDirectoryName(assembly.Location), Path.Combine(_rootDir, "Content", name));
+            var context = new PluginContext(Path.GetDirectoryName(assembly.Location), Path.Combine(_rootDir, "Content", name), new PluginSpec(name));
             var types = GetLoadableTypes(assembly);
 
             var services = new ServiceCollection();
             services.AddSingleton(context);
             services.AddSingleton(Settings);
             services.AddLogging();
+            services.AddSingleton<ITranslator, Translator>();
+            services.AddSingleton<ITimelineTypeRegistry>(TimelineTypes);
+            services.AddSingleton<ITimelineFactory>(TimelineTypes);
+            services.AddSingleton<ITimelineEntityFactory>(TimelineTypes);
+            services.AddSingleton<ISourceTypeRegistry>(SourceTypes);
+            services.AddSingleton(TimelinesMessageClient);
+            services.AddSingleton<IPE, PasswordProtection>();
             foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var configurator = type.GetConstructor(new[] { typeof(PluginContext) }) != null
@@ -65,6 +90,12 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
                     : Activator.CreateInstance(type);
                 ((IServiceConfigurator)configurator).ConfigureServices(services);
             }
+
+            // the host hands a Func<T> to whoever asks for one of the services
+            foreach (var serviceType in services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition).Distinct().ToList())
+                services.AddSingleton(typeof(Func<>).MakeGenericType(serviceType), sp =>
+                    typeof(PluginHost).GetMethod(nameof(Factory), BindingFlags.NonPublic | BindingFlags.Static)
+                        .MakeGenericMethod(serviceType).Invoke(null, new object[] { sp }));
 
             var provider = services.BuildServiceProvider();
             var plugins = types
@@ -89,6 +120,8 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             }
         }
 
+        static Func<T> Factory<T>(IServiceProvider services) => () => services.GetRequiredService<T>();
+
         public IEnumerable<T> GetServices<T>() => _loaded.SelectMany(p => p.Services.GetServices<T>());
 
         /// <summary>
@@ -112,6 +145,26 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             GetServices<IApplicationStatusProvider>()
                 .Select(provider => provider.GetApplicationStatus(process, windowHandle))
                 .FirstOrDefault(status => status != null);
+
+        /// <summary>Loads a day view of the timeline through the loader registered for its type.</summary>
+        public DayViewLoadResult LoadDayView(Timeline timeline, DateTime fromLocalTime, DateTime toLocalTime)
+        {
+            var done = new TaskCompletionSource<DayViewLoadResult>();
+            SourceTypes.DayViewLoaders[timeline.TypeName].BeginLoad(
+                new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp }, fromLocalTime, toLocalTime,
+                (results, error) =>
+                {
+                    if (error != null)
+                        done.TrySetException(error);
+                    else
+                        done.TrySetResult(results[timeline]);
+                });
+            return done.Task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>The timeline's activities over days, as search and reports ask the fetcher registered for its type.</summary>
+        public IEnumerable<Activity> FetchActivities(Timeline timeline, DateTime firstDay, DateTime lastDay) =>
+            SourceTypes.ActivityFetchers[timeline.TypeName].Enumerate(timeline, firstDay.ToDayNumber(), lastDay.ToDayNumber(), null, DefaultNodeBehavior.And);
 
         public void Dispose()
         {

@@ -26,14 +26,25 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
     /// <summary>Where a plug-in lives: the folder of its assembly and the folder kept for its content.</summary>
     public class PluginContext
     {
-        public PluginContext(string assemblyDir, string contentDir)
+        public PluginContext(string assemblyDir, string contentDir, PluginSpec spec)
         {
             AssemblyDir = assemblyDir;
             ContentDir = contentDir;
+            Spec = spec;
         }
+
+        public PluginSpec Spec { get; }
 
         public string AssemblyDir { get; }
 
         public string ContentDir { get; }
+    }
+
+    /// <summary>Which plug-in a registration comes from.</summary>
+    public class PluginSpec
+    {
+        public PluginSpec(string name) => Name = name;
+
+        public string Name { get; }
     }
 }

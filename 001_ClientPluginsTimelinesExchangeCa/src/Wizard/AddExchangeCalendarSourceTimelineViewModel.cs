@@ -329,8 +329,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 if (State.EditedTimeline == null)
                 {
-                    editedTimeline = (ExchangeCalendarTimeline)_timelineFactory.Create(Office365CalendarConstants.TimelineType, Office365CalendarConstants.TimelineType);
-                    editedTimeline.SourceTypeName = Office365CalendarConstants.TimelineType;
+                    editedTimeline = (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+                    editedTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                 {
