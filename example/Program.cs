@@ -20,7 +20,8 @@ const string Usage = @"usage: example [--root <folder>] [--settings <file.json>]
   activities <timeline file> <first day> <last day>
                                                 the activities that the fetcher registered for the timeline's type gives";
 
-string[] pluginAssemblies = { "Plugins.CustomTitle", "Plugins.Brave", "ClientPlugins.Timelines.ExchangeCalendar" };
+string[] pluginAssemblies = { "Plugins.CustomTitle", "Plugins.Brave", "ClientPlugins.Timelines.ExchangeCalendar",
+    "ClientPlugins.Timelines.GoogleCalendar" };
 
 var root = Path.Combine(Environment.CurrentDirectory, "host");
 var settings = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

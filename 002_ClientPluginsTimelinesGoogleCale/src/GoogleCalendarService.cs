@@ -13,8 +13,7 @@ using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Oblatix.ManicTime.Client.ActivitySource.Model;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -112,7 +111,9 @@ public class GoogleCalendarService
         return new(new BaseClientService.Initializer
         {
             HttpClientInitializer = credentials,
-            ApplicationName = "YOUR_APPLICATION_NAME"
+            ApplicationName = "YOUR_APPLICATION_NAME",
+            // The API's address: the environment variable GOOGLE_CALENDAR_API_URL, by default Google's own.
+            BaseUri = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_API_URL")
         });
     }
 

@@ -251,10 +251,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				if (_userCredential == null)
 					return false;
-				google = (GoogleCalendarTimeline) _timelineFactory.Create("GoogleCalendar", "GoogleCalendar");
+				google = (GoogleCalendarTimeline) _timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.TimelineTypeName);
 				google.SourceAddress = string.Empty;
 				google.TimelineKey = _authorizationCacheKey;
-				google.SourceTypeName = "GoogleCalendar";
+				google.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 			}
 			else
 			{
