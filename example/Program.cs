@@ -21,7 +21,8 @@ const string Usage = @"usage: example [--root <folder>] [--settings <file.json>]
                                                 the activities that the fetcher registered for the timeline's type gives";
 
 string[] pluginAssemblies = { "Plugins.CustomTitle", "Plugins.Brave", "ClientPlugins.Timelines.ExchangeCalendar",
-    "ClientPlugins.Timelines.GoogleCalendar" };
+    "ClientPlugins.Timelines.GoogleCalendar",
+    "ClientPlugins.Timelines.OutlookCalendar" };
 
 var root = Path.Combine(Environment.CurrentDirectory, "host");
 var settings = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

@@ -147,3 +147,28 @@ namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
             string.IsNullOrEmpty(description) || (displayName ?? "").Contains(description) ? displayName : description;
     }
 }
+
+namespace Finkit.ManicTime.Common
+{
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour (RGB) picked by the text, the same for the same text.</summary>
+        public static int GetRandomColor(string text)
+        {
+            int hash = 17;
+            foreach (var c in text ?? "")
+                hash = unchecked(hash * 31 + c);
+            return hash & 0xFFFFFF;
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Common.Win32.COM
+{
+    public static class MarshalEx
+    {
+        /// <summary>The running instance of a COM server. There is no COM here: it fails as where the server is not running.</summary>
+        public static object GetActiveObject(string progId) =>
+            throw new System.Runtime.InteropServices.COMException($"{progId} is not running (operation unavailable)", unchecked((int)0x800401E3));
+    }
+}

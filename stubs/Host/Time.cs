@@ -33,7 +33,7 @@ namespace Finkit.ManicTime.Shared.Time
         {
         }
 
-        public static explicit operator TimeSpan(DayStartShift shift) => shift._shift;
+        public static implicit operator TimeSpan(DayStartShift shift) => shift._shift;
 
         /// <summary>The moment that ends the given day, in local time.</summary>
         public DateTimeOffset ShiftTimeStampBackwards(int date) => new DateTimeOffset(date.AsEndDateTime(_shift));

@@ -1,0 +1,101 @@
+using ClientPlugins.Timelines.OutlookCalendar;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Xunit;
+
+namespace Tests;
+
+public class OutlookCalendarTests : IDisposable
+{
+    const string Type = OutlookCalendarPlugin.TimelineTypeName;
+    readonly string root = Directory.CreateTempSubdirectory("outlook").FullName;
+    readonly PluginHost host;
+
+    public OutlookCalendarTests()
+    {
+        host = new PluginHost(root);
+        host.Load(typeof(OutlookCalendarPlugin).Assembly);
+    }
+
+    public void Dispose()
+    {
+        host.Dispose();
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void Load_RegistersTimelineTypeSourceTypeWizardLoaderAndFetcher()
+    {
+        Assert.IsType<OutlookCalendarTimeline>(host.TimelineTypes.Create(Type, Type));
+        Assert.IsType<SingleGroupActivity>(host.TimelineTypes.EntityFactories[Type]());
+        Assert.Contains(Type, host.SourceTypes.SourceTypes.Keys);
+        Assert.IsType<OutlookCalendarDayViewLoader>(host.SourceTypes.DayViewLoaders[Type]);
+        Assert.IsType<OutlookCalendarActivityFetcher>(host.SourceTypes.ActivityFetchers[Type]);
+        Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(host.SourceTypes.AddTimelineViewModelFactories[Type]());
+    }
+
+    [Fact]
+    public void DayView_WithoutOutlook_ReachesCallbackAsException()
+    {
+        var timeline = (OutlookCalendarTimeline)host.TimelineTypes.Create(Type, Type);
+        timeline.OutlookCalendars = new List<OutlookCalendar> { new OutlookCalendar { Name = "Calendar" } };
+        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
+        host.SourceTypes.DayViewLoaders[Type].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
+            new DateTime(2026, 12, 1), new DateTime(2026, 12, 2), (results, error) => done.TrySetResult((results, error)));
+        var (results, error) = done.Task.Result;
+        Assert.Null(results[timeline]);
+        Assert.NotNull(error);
+        Assert.ThrowsAny<Exception>(() => host.FetchActivities(timeline, new DateTime(2026, 12, 1), new DateTime(2026, 12, 1)).ToArray());
+    }
+
+    [Fact]
+    public void Wizard_WithoutOutlook_ShowsError_SavesPickedFoldersWithCategories()
+    {
+        var wizard = (AddOutlookCalendarSourceTimelineViewModel)host.SourceTypes.AddTimelineViewModelFactories[Type]();
+        wizard.State = new TimelineEditorWizardState();
+        wizard.OnViewLoaded(false);
+        Assert.NotNull(wizard.Error);
+        Assert.Empty(wizard.CalendarList);
+        Assert.False(wizard.CanMoveToNextPage().Result);
+
+        wizard.CalendarList = new[]
+        {
+            new OutlookCalendarModelItem { OutlookCalendarFolder = new OutlookCalendarFolder { Name = "Work", Id = "w" }, IsChecked = true },
+            new OutlookCalendarModelItem { OutlookCalendarFolder = new OutlookCalendarFolder { Name = "Home", Id = "h" } },
+        };
+        wizard.UseCategories = true;
+        Assert.True(wizard.CanMoveToNextPage().Result);
+        var timeline = Assert.IsType<OutlookCalendarTimeline>(Assert.Single(wizard.State.AddedTimelines));
+        Assert.True(timeline.UseCategories);
+        Assert.Equal(("Work", "w"), (timeline.OutlookCalendars.Single().Name, timeline.OutlookCalendars.Single().OutlookCalendarId));
+    }
+
+    static Group NamedGroup(string name) => new Group { DisplayName = name };
+
+    [Fact]
+    public void Groups_ByFirstCategory_ElseDefault()
+    {
+        var groups = new OutlookGroups { NamedGroup("Red"), NamedGroup("Blue") };
+        Assert.Throws<Exception>(() => groups.GetGroup("Red"));
+        var calendar = NamedGroup("Calendar");
+        groups.SetDefaultGroup(calendar);
+
+        Assert.Equal("Red", groups.GetGroup("Red").DisplayName);
+        Assert.Equal("Blue", groups.GetGroup("Blue, Red").DisplayName);
+        Assert.Same(calendar, groups.GetGroup(""));
+        Assert.Same(calendar, groups.GetGroup("Green"));
+    }
+
+    [Fact]
+    public void OutlookColors_LastOneMapped_PastItOutOfRange()
+    {
+        Assert.Equal(ColorHelper.RgbValuesToColor(0x44, 0x45, 0x65), OutlookGroups.MapOutlookColorToColor(25));
+        Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
+    }
+}
