@@ -9,22 +9,12 @@ using Xunit;
 
 namespace Tests;
 
-public class BraveTests : IDisposable
+public class BraveTests : PluginHostTest
 {
     static readonly string[] AddressBarPath = { "Pane", "Pane", "Pane", "Pane", "Pane", "ToolBar", "Pane", "Group" };
-    readonly string root = Directory.CreateTempSubdirectory("brave").FullName;
-    readonly PluginHost host;
 
-    public BraveTests()
+    public BraveTests() : base(typeof(Brave142Automation).Assembly)
     {
-        host = new PluginHost(root);
-        host.Load(typeof(Brave142Automation).Assembly);
-    }
-
-    public void Dispose()
-    {
-        host.Dispose();
-        Directory.Delete(root, true);
     }
 
     static string Node(string controlType, string children = "", string extra = "") =>

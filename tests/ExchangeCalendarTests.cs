@@ -9,23 +9,13 @@ using Xunit;
 namespace Tests;
 
 [Collection("calendar server")]
-public class ExchangeCalendarTests : IDisposable
+public class ExchangeCalendarTests : PluginHostTest
 {
     const string Type = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
     static readonly DateTime December1 = new DateTime(2026, 12, 1);
-    readonly string root = Directory.CreateTempSubdirectory("exchange").FullName;
-    readonly PluginHost host;
 
-    public ExchangeCalendarTests()
+    public ExchangeCalendarTests() : base(typeof(ExchangeCalendarPlugin).Assembly)
     {
-        host = new PluginHost(root);
-        host.Load(typeof(ExchangeCalendarPlugin).Assembly);
-    }
-
-    public void Dispose()
-    {
-        host.Dispose();
-        Directory.Delete(root, true);
     }
 
     ExchangeCalendarTimeline Office365Timeline(string token = "token-ann", params string[] calendars)
@@ -37,10 +27,6 @@ public class ExchangeCalendarTests : IDisposable
         timeline.SelectedCalendars = calendars;
         return timeline;
     }
-
-    static string[] Lines(IEnumerable<Activity> activities) => activities
-        .Select(a => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.DisplayName} [{a.Group.DisplayName} {a.Group.Color:X6}]{(a.IsActive ? "" : " inactive")}")
-        .ToArray();
 
     string[] DayView(Timeline timeline, DateTime day) => Lines(host.LoadDayView(timeline, day, day.AddDays(1)).Activities);
 
@@ -104,10 +90,7 @@ public class ExchangeCalendarTests : IDisposable
     public void DayView_RefusedToken_ReachesOnLoadCompleteAsException()
     {
         var timeline = Office365Timeline("token-bob", "work");
-        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-        host.SourceTypes.DayViewLoaders[Type].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, December1, December1.AddDays(1),
-            (results, error) => done.SetResult((results, error)));
-        var (results, error) = done.Task.Result;
+        var (results, error) = BeginLoad(timeline, December1);
         Assert.Null(results);
         Assert.Contains("401", error.GetBaseException().Message);
     }

@@ -11,27 +11,17 @@ using Xunit;
 namespace Tests;
 
 [Collection("calendar server")]
-public class GoogleCalendarTests : IDisposable
+public class GoogleCalendarTests : PluginHostTest
 {
     const string Type = GoogleCalendarPlugin.TimelineTypeName;
     static readonly DateTime December1 = new DateTime(2026, 12, 1);
-    readonly string root = Directory.CreateTempSubdirectory("google").FullName;
-    readonly PluginHost host;
 
-    public GoogleCalendarTests()
+    public GoogleCalendarTests() : base(typeof(GoogleCalendarPlugin).Assembly)
     {
-        host = new PluginHost(root);
-        var plugin = host.Load(typeof(GoogleCalendarPlugin).Assembly);
         // the tokens that a sign-in would have stored, still valid
         foreach (var (key, token) in new[] { ("ann", "token-ann"), ("bob", "token-bob") })
             File.WriteAllText(Path.Combine(plugin.Context.ContentDir, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + key),
                 $"{{\"access_token\":\"{token}\",\"token_type\":\"Bearer\",\"expires_in\":3153600000,\"IssuedUtc\":\"{DateTime.UtcNow:O}\"}}");
-    }
-
-    public void Dispose()
-    {
-        host.Dispose();
-        Directory.Delete(root, true);
     }
 
     GoogleCalendarTimeline Timeline(string key = "ann", params string[] calendars)
@@ -41,10 +31,6 @@ public class GoogleCalendarTests : IDisposable
         timeline.CalendarsToShow = calendars.Length > 0 ? calendars : new[] { "work", "home" };
         return timeline;
     }
-
-    static string[] Lines(IEnumerable<Activity> activities) => activities
-        .Select(a => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.DisplayName} [{a.Group.DisplayName} {a.Group.Color:X6}]{(a.IsActive ? "" : " inactive")}")
-        .ToArray();
 
     Activity[] DayView(Timeline timeline, DateTime from) => host.LoadDayView(timeline, from, from.AddDays(1)).Activities;
 
@@ -109,10 +95,7 @@ public class GoogleCalendarTests : IDisposable
     public void RefusedToken_ReachesLoadersCallbackAsException()
     {
         var timeline = Timeline("bob");
-        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-        host.SourceTypes.DayViewLoaders[Type].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, December1, December1.AddDays(1),
-            (results, error) => done.TrySetResult((results, error)));
-        var (results, error) = done.Task.Result;
+        var (results, error) = BeginLoad(timeline, December1);
         Assert.Null(results[timeline]);
         Assert.Contains("Unauthorized", error.GetBaseException().Message);
     }

@@ -11,22 +11,12 @@ using Xunit;
 
 namespace Tests;
 
-public class OutlookCalendarTests : IDisposable
+public class OutlookCalendarTests : PluginHostTest
 {
     const string Type = OutlookCalendarPlugin.TimelineTypeName;
-    readonly string root = Directory.CreateTempSubdirectory("outlook").FullName;
-    readonly PluginHost host;
 
-    public OutlookCalendarTests()
+    public OutlookCalendarTests() : base(typeof(OutlookCalendarPlugin).Assembly)
     {
-        host = new PluginHost(root);
-        host.Load(typeof(OutlookCalendarPlugin).Assembly);
-    }
-
-    public void Dispose()
-    {
-        host.Dispose();
-        Directory.Delete(root, true);
     }
 
     [Fact]
@@ -45,24 +35,21 @@ public class OutlookCalendarTests : IDisposable
     {
         var timeline = (OutlookCalendarTimeline)host.TimelineTypes.Create(Type, Type);
         timeline.OutlookCalendars = new List<OutlookCalendar> { new OutlookCalendar { Name = "Calendar" } };
-        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-        host.SourceTypes.DayViewLoaders[Type].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
-            new DateTime(2026, 12, 1), new DateTime(2026, 12, 2), (results, error) => done.TrySetResult((results, error)));
-        var (results, error) = done.Task.Result;
+        var (results, error) = BeginLoad(timeline, new DateTime(2026, 12, 1));
         Assert.Null(results[timeline]);
         Assert.NotNull(error);
         Assert.ThrowsAny<Exception>(() => host.FetchActivities(timeline, new DateTime(2026, 12, 1), new DateTime(2026, 12, 1)).ToArray());
     }
 
     [Fact]
-    public void Wizard_WithoutOutlook_ShowsError_SavesPickedFoldersWithCategories()
+    public async Task Wizard_WithoutOutlook_ShowsError_SavesPickedFoldersWithCategories()
     {
         var wizard = (AddOutlookCalendarSourceTimelineViewModel)host.SourceTypes.AddTimelineViewModelFactories[Type]();
         wizard.State = new TimelineEditorWizardState();
         wizard.OnViewLoaded(false);
         Assert.NotNull(wizard.Error);
         Assert.Empty(wizard.CalendarList);
-        Assert.False(wizard.CanMoveToNextPage().Result);
+        Assert.False(await wizard.CanMoveToNextPage());
 
         wizard.CalendarList = new[]
         {
@@ -70,7 +57,7 @@ public class OutlookCalendarTests : IDisposable
             new OutlookCalendarModelItem { OutlookCalendarFolder = new OutlookCalendarFolder { Name = "Home", Id = "h" } },
         };
         wizard.UseCategories = true;
-        Assert.True(wizard.CanMoveToNextPage().Result);
+        Assert.True(await wizard.CanMoveToNextPage());
         var timeline = Assert.IsType<OutlookCalendarTimeline>(Assert.Single(wizard.State.AddedTimelines));
         Assert.True(timeline.UseCategories);
         Assert.Equal(("Work", "w"), (timeline.OutlookCalendars.Single().Name, timeline.OutlookCalendars.Single().OutlookCalendarId));
