@@ -42,7 +42,6 @@ namespace ManicTime.Api.EventTracking.Settings
 {
     public static class DocumentTypes
     {
-        public const string File = "File";
         public const string Web = "Web";
     }
 }
