@@ -20,6 +20,7 @@ namespace Finkit.ManicTime.Client.Iteration
 namespace Finkit.ManicTime.Shared.Time
 {
     using Finkit.ManicTime.Client.Iteration;
+    using Finkit.ManicTime.Shared.DayStartShifting;
 
     public class DayStartShift
     {
@@ -29,7 +30,7 @@ namespace Finkit.ManicTime.Shared.Time
         public DayStartShift(TimeSpan shift) => _shift = shift;
 
         public DayStartShift(GlobalAppSettings settings)
-            : this(settings.GetSnapshot().Get<TimeSpan?>(SettingName) ?? TimeSpan.Zero)
+            : this(settings.GetSnapshot().GetDayStartShift())
         {
         }
 
