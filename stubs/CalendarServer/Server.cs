@@ -159,26 +159,33 @@ public sealed class Server : IDisposable
 
     string GraphPage(HttpListenerRequest request, IEnumerable<object> items)
     {
-        var skip = int.TryParse(request.QueryString["$skip"], out var s) ? s : 0;
-        var all = items.ToList();
-        var page = new Dictionary<string, object> { ["value"] = all.Skip(skip).Take(data.PageSize) };
-        if (skip + data.PageSize < all.Count)
+        var (page, next) = Slice(items, request.QueryString["$skip"]);
+        var body = new Dictionary<string, object> { ["value"] = page };
+        if (next != null)
         {
             var query = System.Web.HttpUtility.ParseQueryString(request.Url!.Query);
-            query["$skip"] = (skip + data.PageSize).ToString(CultureInfo.InvariantCulture);
-            page["@odata.nextLink"] = $"{BaseAddress.TrimEnd('/')}{request.Url.AbsolutePath}?{query}";
+            query["$skip"] = next;
+            body["@odata.nextLink"] = $"{BaseAddress.TrimEnd('/')}{request.Url.AbsolutePath}?{query}";
         }
-        return Json(page);
+        return Json(body);
     }
 
     string GooglePage(HttpListenerRequest request, IEnumerable<object> items)
     {
-        var skip = int.TryParse(request.QueryString["pageToken"], out var s) ? s : 0;
+        var (page, next) = Slice(items, request.QueryString["pageToken"]);
+        var body = new Dictionary<string, object> { ["items"] = page };
+        if (next != null)
+            body["nextPageToken"] = next;
+        return Json(body);
+    }
+
+    /// <summary>The page of items from the offset given, and the offset of the next page where there is one.</summary>
+    (List<object> page, string? next) Slice(IEnumerable<object> items, string? offset)
+    {
+        var skip = int.TryParse(offset, out var s) ? s : 0;
         var all = items.ToList();
-        var page = new Dictionary<string, object> { ["items"] = all.Skip(skip).Take(data.PageSize) };
-        if (skip + data.PageSize < all.Count)
-            page["nextPageToken"] = (skip + data.PageSize).ToString(CultureInfo.InvariantCulture);
-        return Json(page);
+        var next = skip + data.PageSize < all.Count ? (skip + data.PageSize).ToString(CultureInfo.InvariantCulture) : null;
+        return (all.Skip(skip).Take(data.PageSize).ToList(), next);
     }
 
     (int, string, string) FindItem(HttpListenerRequest request)
