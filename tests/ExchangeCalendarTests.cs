@@ -33,13 +33,10 @@ public class ExchangeCalendarTests : PluginHostTest
     [Fact]
     public void Load_RegistersTimelineTypeSourceTypeWizardLoaderAndFetcher()
     {
+        AssertRegistered<ExchangeCalendarTimeline, ExchangeCalendarDayViewLoader, ExchangeCalendarActivityFetcher, AddExchangeCalendarSourceTimelineViewModel>(Type);
         Assert.True(host.TimelineTypes.TimelineTypes[Type].AllowMultipleInstances);
-        Assert.IsType<SingleGroupActivity>(host.TimelineTypes.EntityFactories[Type]());
         var icon = host.SourceTypes.SourceTypes[Type].Icon32Path;
         Assert.NotNull(typeof(ExchangeCalendarPlugin).Assembly.GetManifestResourceStream(icon));
-        Assert.IsType<ExchangeCalendarDayViewLoader>(host.SourceTypes.DayViewLoaders[Type]);
-        Assert.IsType<ExchangeCalendarActivityFetcher>(host.SourceTypes.ActivityFetchers[Type]);
-        Assert.IsType<AddExchangeCalendarSourceTimelineViewModel>(host.SourceTypes.AddTimelineViewModelFactories[Type]());
     }
 
     [Fact]

@@ -37,12 +37,7 @@ public class GoogleCalendarTests : PluginHostTest
     [Fact]
     public void Load_RegistersTimelineTypeSourceTypeWizardLoaderAndFetcher()
     {
-        Assert.IsType<GoogleCalendarTimeline>(host.TimelineTypes.Create(Type, Type));
-        Assert.IsType<SingleGroupActivity>(host.TimelineTypes.EntityFactories[Type]());
-        Assert.Contains(Type, host.SourceTypes.SourceTypes.Keys);
-        Assert.IsType<GoogleCalendarDayViewLoader>(host.SourceTypes.DayViewLoaders[Type]);
-        Assert.IsType<GoogleCalendarActivityFetcher>(host.SourceTypes.ActivityFetchers[Type]);
-        Assert.IsType<AddGoogleCalendarTimelineViewModel>(host.SourceTypes.AddTimelineViewModelFactories[Type]());
+        AssertRegistered<GoogleCalendarTimeline, GoogleCalendarDayViewLoader, GoogleCalendarActivityFetcher, AddGoogleCalendarTimelineViewModel>(Type);
     }
 
     [Fact]

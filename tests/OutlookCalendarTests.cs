@@ -22,12 +22,7 @@ public class OutlookCalendarTests : PluginHostTest
     [Fact]
     public void Load_RegistersTimelineTypeSourceTypeWizardLoaderAndFetcher()
     {
-        Assert.IsType<OutlookCalendarTimeline>(host.TimelineTypes.Create(Type, Type));
-        Assert.IsType<SingleGroupActivity>(host.TimelineTypes.EntityFactories[Type]());
-        Assert.Contains(Type, host.SourceTypes.SourceTypes.Keys);
-        Assert.IsType<OutlookCalendarDayViewLoader>(host.SourceTypes.DayViewLoaders[Type]);
-        Assert.IsType<OutlookCalendarActivityFetcher>(host.SourceTypes.ActivityFetchers[Type]);
-        Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(host.SourceTypes.AddTimelineViewModelFactories[Type]());
+        AssertRegistered<OutlookCalendarTimeline, OutlookCalendarDayViewLoader, OutlookCalendarActivityFetcher, AddOutlookCalendarSourceTimelineViewModel>(Type);
     }
 
     [Fact]

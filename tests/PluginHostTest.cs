@@ -3,6 +3,7 @@ using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Xunit;
 
 namespace Tests;
 
@@ -28,6 +29,17 @@ public abstract class PluginHostTest : IDisposable
     protected static string[] Lines(IEnumerable<Activity> activities) => activities
         .Select(a => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.DisplayName} [{a.Group.DisplayName} {a.Group.Color:X6}]{(a.IsActive ? "" : " inactive")}")
         .ToArray();
+
+    /// <summary>What a calendar plug-in registers for its timeline type when it loads.</summary>
+    protected void AssertRegistered<TTimeline, TLoader, TFetcher, TWizard>(string type)
+    {
+        Assert.IsType<TTimeline>(host.TimelineTypes.Create(type, type));
+        Assert.IsType<SingleGroupActivity>(host.TimelineTypes.EntityFactories[type]());
+        Assert.Contains(type, host.SourceTypes.SourceTypes.Keys);
+        Assert.IsType<TLoader>(host.SourceTypes.DayViewLoaders[type]);
+        Assert.IsType<TFetcher>(host.SourceTypes.ActivityFetchers[type]);
+        Assert.IsType<TWizard>(host.SourceTypes.AddTimelineViewModelFactories[type]());
+    }
 
     /// <summary>What the loader registered for the timeline's type hands its callback.</summary>
     protected (Dictionary<Timeline, DayViewLoadResult> results, Exception error) BeginLoad(Timeline timeline, DateTime from)
