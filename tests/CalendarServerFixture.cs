@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using CalendarServer;
@@ -16,10 +17,21 @@ public sealed class CalendarServerFixture : IDisposable
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        server = new Server(CalendarData.Load(Path.Combine(AppContext.BaseDirectory, "calendar-data.json")), port);
+        var data = CalendarData.Load(Path.Combine(AppContext.BaseDirectory, "calendar-data.json"));
+        // the data's clock times and all-day dates are taken as this machine's, so the expectations hold in any time zone
+        data.TimeZone = TimeZoneInfo.Local.Id;
+        foreach (var e in data.Calendars.SelectMany(c => c.Events).Where(e => !e.IsAllDay))
+            (e.Start, e.End) = (LocalClock(e.Start), LocalClock(e.End));
+        server = new Server(data, port);
         Environment.SetEnvironmentVariable("OFFICE365_GRAPH_URL", server.GraphAddress);
         Environment.SetEnvironmentVariable("EXCHANGE_EWS_URL", server.EwsAddress);
         Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_API_URL", server.GoogleAddress);
+    }
+
+    static string LocalClock(string time)
+    {
+        var clock = DateTimeOffset.Parse(time, CultureInfo.InvariantCulture).DateTime;
+        return new DateTimeOffset(clock, TimeZoneInfo.Local.GetUtcOffset(clock)).ToString("O");
     }
 
     public void Dispose() => server.Dispose();
