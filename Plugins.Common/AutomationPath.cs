@@ -14,7 +14,7 @@ namespace Plugins.Common
         private readonly ILogger logger;
         private readonly bool throwOnEmptyChildren;
 
-        public AutomationPath(AutomationNodeRule[] rules, ILogger logger, bool throwOnEmptyChildren = false)
+        public AutomationPath(AutomationNodeRule[] rules, ILogger logger, bool throwOnEmptyChildren)
         {
             this.rules = rules;
             this.logger = logger;

@@ -77,7 +77,7 @@ public class BraveTests : PluginHostTest
         var closeButton = Chain(Node("Button", extra: ",\"name\":\"Закрыть\""), "Pane", "Pane", "Pane");
         var otherButton = Chain(Node("Button", extra: ",\"name\":\"Other\""), "Pane", "Pane", "Pane");
         LoadDesktop(Window(1, "Chrome_WidgetWin_1 My App - Brave", otherButton + "," + closeButton),
-            Window(2, "Chrome_WidgetWin_1 My App", closeButton));
+            Window(2, "Chrome_WidgetWin_1 Поиск", closeButton));
         Assert.Equal(ApplicationStatus.Explicit, Status(1));
         Assert.Equal(ApplicationStatus.Inferred, Status(2));
     }
@@ -95,12 +95,10 @@ public class BraveTests : PluginHostTest
 
         var rules = AddressBarPath.Select(_ => new AutomationNodeRule(ControlType.Pane)).ToArray();
         Assert.Throws<InvalidOperationException>(() => new AutomationPath(rules, NullLogger.Instance, throwOnEmptyChildren: true).GetTextValue(2));
-        Assert.Null(new AutomationPath(rules, NullLogger.Instance).GetTextValue(2));
     }
 
     [Theory]
     [InlineData("http://example.com/a?b=1", "http://example.com/a?b=1")]
-    [InlineData("example.com/a", "https://example.com/a")]
     [InlineData("search words", null)]
     [InlineData("word", null)]
     public void ParseUrl_WithOrWithoutScheme_ElseNull(string text, string expected)

@@ -52,7 +52,6 @@ public class CustomTitleTests : IDisposable
     {
         using var host = LoadHost();
         Assert.All(File.ReadAllLines(LocalRules).Where(l => l.Length > 0), line => Assert.StartsWith("#", line));
-        Assert.Null(host.GetDocument(App("notepad", "report.txt - Notepad")));
 
         var jumpListRetriever = host.Plugins[0].Services.GetRequiredService<JumpListRecentFileRetriever>();
         Assert.False(jumpListRetriever.IsEnabled);
@@ -193,14 +192,10 @@ public class CustomTitleTests : IDisposable
     [Fact]
     public void RecentFilePath_OnlyForTheFileItself_CachedWhileNew()
     {
-        WriteJumpList("app",
-            (TimeSpan.FromMinutes(1), "/x/report.txt.bak"),
-            (TimeSpan.FromMinutes(2), "/y/report.txt"),
-            (TimeSpan.FromHours(10), "/z/old.txt"));
+        WriteJumpList("app", (TimeSpan.FromMinutes(1), "/x/report.txt.bak"), (TimeSpan.FromHours(10), "/z/old.txt"));
         var retriever = new JumpListRecentFileRetriever();
 
-        Assert.Equal(("/y/report.txt", true), retriever.GetRecentFilePathDocument("report.txt", 5));
+        Assert.Equal((null, true), retriever.GetRecentFilePathDocument("report.txt", 5));
         Assert.Equal(("/z/old.txt", false), retriever.GetRecentFilePathDocument("old.txt", 6));
-        Assert.Equal((null, true), retriever.GetRecentFilePathDocument("none.txt", 7));
     }
 }

@@ -74,7 +74,8 @@ public class GoogleCalendarTests : PluginHostTest
         host.Settings.Set("day_start_shift", "04:00");
         var timeline = Timeline(calendars: "work");
         Assert.Contains("01 04:00-02 04:00 Release day [Work 7986CB] inactive", Lines(DayView(timeline, December1.AddHours(4))));
-        Assert.DoesNotContain(DayView(timeline, December1.AddDays(1).AddHours(4)), a => a.DisplayName == "Release day");
+        // the day before, whose shifted range still overlaps the event's first hours
+        Assert.DoesNotContain(DayView(timeline, December1.AddDays(-1).AddHours(4)), a => a.DisplayName == "Release day");
     }
 
     [Fact]
