@@ -2,7 +2,7 @@
 // automation tree does not exist on this machine). The desktop is read from a JSON file instead:
 // an array of windows, each { "handle", "className", "name", "children" }, and each element below
 // them { "controlType", "name", "value", "children" } ("value" is what an edit holds). The file is
-// named by Desktop.Load(path) or, until then, by the environment variable UIA_DESKTOP_FILE.
+// named by Desktop.Load(path).
 using System.Text.Json;
 
 namespace UIAComWrapper
@@ -17,16 +17,7 @@ namespace UIAComWrapper
             windows = document.RootElement.EnumerateArray().Select(w => Read(w, ControlType.Window)).ToList();
         }
 
-        internal static IEnumerable<AutomationElement> Windows
-        {
-            get
-            {
-                var path = Environment.GetEnvironmentVariable("UIA_DESKTOP_FILE");
-                if (windows == null && !string.IsNullOrEmpty(path))
-                    Load(path);
-                return windows ?? new List<AutomationElement>();
-            }
-        }
+        internal static IEnumerable<AutomationElement> Windows => windows ?? new List<AutomationElement>();
 
         static AutomationElement Read(JsonElement json, ControlType controlType)
         {
@@ -94,8 +85,6 @@ namespace UIAComWrapper
         internal AutomationElementCollection(IReadOnlyList<AutomationElement> elements) => this.elements = elements;
 
         public int Count => elements.Count;
-
-        public AutomationElement this[int index] => elements[index];
 
         public IEnumerator<AutomationElement> GetEnumerator() => elements.GetEnumerator();
 

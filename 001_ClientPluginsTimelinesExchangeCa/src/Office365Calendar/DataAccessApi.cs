@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ManicTime.Office365Calendar.Models;
@@ -56,7 +55,7 @@ public class DataAccessApi
         return Uri.EscapeDataString(time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture));
     }
 
-    private async IAsyncEnumerable<T> GetAllPages<T>(string accessToken, string path, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    private async IAsyncEnumerable<T> GetAllPages<T>(string accessToken, string path)
     {
         Uri? next = new Uri(_baseAddress, path);
         while (next != null)
