@@ -87,7 +87,7 @@ public class ExchangeCalendarTests : PluginHostTest
     public void DayView_RefusedToken_ReachesOnLoadCompleteAsException()
     {
         var timeline = Office365Timeline("token-bob", "work");
-        var (results, error) = BeginLoad(timeline, December1);
+        var (results, error) = BeginLoad(December1, timeline);
         Assert.Null(results);
         Assert.Contains("401", error.GetBaseException().Message);
     }
@@ -98,6 +98,13 @@ public class ExchangeCalendarTests : PluginHostTest
         Assert.ThrowsAny<Exception>(() => DayView(Office365Timeline("token-bob", "home"), December1));
         Assert.Equal(2, DayView(Office365Timeline("token-ann", "home"), December1).Length);
         Assert.ThrowsAny<Exception>(() => DayView(Office365Timeline("token-bob", "home"), December1));
+
+        // two timelines in one load: each gets its own calendars' events
+        var (work, home) = (Office365Timeline(calendars: "work"), Office365Timeline(calendars: "home"));
+        var (results, error) = BeginLoad(December1, work, home);
+        Assert.Null(error);
+        Assert.Equal(3, results[work].Activities.Length);
+        Assert.Equal(new[] { "Dentist @Main St", "Late film" }, results[home].Activities.Select(a => a.DisplayName));
     }
 
     [Fact]

@@ -91,7 +91,7 @@ public class GoogleCalendarTests : PluginHostTest
     public void RefusedToken_ReachesLoadersCallbackAsException()
     {
         var timeline = Timeline("bob");
-        var (results, error) = BeginLoad(timeline, December1);
+        var (results, error) = BeginLoad(December1, timeline);
         Assert.Null(results[timeline]);
         Assert.Contains("Unauthorized", error.GetBaseException().Message);
     }

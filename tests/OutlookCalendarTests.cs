@@ -30,7 +30,7 @@ public class OutlookCalendarTests : PluginHostTest
     {
         var timeline = (OutlookCalendarTimeline)host.TimelineTypes.Create(Type, Type);
         timeline.OutlookCalendars = new List<OutlookCalendar> { new OutlookCalendar { Name = "Calendar" } };
-        var (results, error) = BeginLoad(timeline, new DateTime(2026, 12, 1));
+        var (results, error) = BeginLoad(new DateTime(2026, 12, 1), timeline);
         Assert.Null(results[timeline]);
         Assert.NotNull(error);
         Assert.ThrowsAny<Exception>(() => host.FetchActivities(timeline, new DateTime(2026, 12, 1), new DateTime(2026, 12, 1)).ToArray());

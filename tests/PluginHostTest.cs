@@ -42,10 +42,10 @@ public abstract class PluginHostTest : IDisposable
     }
 
     /// <summary>What the loader registered for the timeline's type hands its callback.</summary>
-    protected (Dictionary<Timeline, DayViewLoadResult> results, Exception error) BeginLoad(Timeline timeline, DateTime from)
+    protected (Dictionary<Timeline, DayViewLoadResult> results, Exception error) BeginLoad(DateTime from, params Timeline[] timelines)
     {
         var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-        host.SourceTypes.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, from.AddDays(1),
+        host.SourceTypes.DayViewLoaders[timelines[0].TypeName].BeginLoad(timelines.ToDictionary(t => t, _ => (object)null), from, from.AddDays(1),
             (results, error) => done.TrySetResult((results, error)));
         return done.Task.Result;
     }

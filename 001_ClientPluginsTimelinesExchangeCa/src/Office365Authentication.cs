@@ -61,6 +61,7 @@ public class Office365Authentication
 		catch (Exception e)
 		{
 			ApplicationLog.WriteError(e);
+			throw;
 		}
 	}
 

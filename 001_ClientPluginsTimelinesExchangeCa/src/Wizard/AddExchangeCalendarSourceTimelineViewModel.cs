@@ -268,6 +268,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ShowCancelButton = false;
                 IsRefreshing = false;
                 _cancellationTokenSource = null;
+                _isFirst = false;
             }
         }
 
