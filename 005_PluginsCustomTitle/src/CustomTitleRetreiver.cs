@@ -260,7 +260,7 @@ namespace Plugins.CustomTitle
                 });
 
                 return data
-                    .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                    .Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(line => !line.StartsWith(Constants.CommentSign) &&
                         line.IndexOfAny(new[] { Constants.Delimiter }) > 0)
                     .Select(lien =>

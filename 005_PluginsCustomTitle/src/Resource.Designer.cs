@@ -24,7 +24,7 @@ internal class Resource
     {
       if (Resource.resourceMan == null)
         Resource.resourceMan =
-          new ResourceManager("Plugins.CustomTitle.Resource with more parameters", typeof(Resource).Assembly);
+          new ResourceManager("Plugins.CustomTitle.Resource", typeof(Resource).Assembly);
       return Resource.resourceMan;
     }
   }
