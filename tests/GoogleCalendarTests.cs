@@ -1,5 +1,6 @@
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -94,5 +95,21 @@ public class GoogleCalendarTests : PluginHostTest
         var (results, error) = BeginLoad(December1, timeline);
         Assert.Null(results[timeline]);
         Assert.Contains("Unauthorized", error.GetBaseException().Message);
+    }
+
+    [Fact]
+    public void Wizard_EditingTimelineWithRefusedToken_ShowsTheError_StatusNotified()
+    {
+        var wizard = (AddGoogleCalendarTimelineViewModel)host.SourceTypes.AddTimelineViewModelFactories[Type]();
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = Timeline("bob") };
+        var shown = new TaskCompletionSource();
+        var changed = new List<string>();
+        wizard.PropertyChanged += (_, e) => { changed.Add(e.PropertyName); if (e.PropertyName == "Error") shown.TrySetResult(); };
+        wizard.OnViewLoaded(false);
+        Assert.True(shown.Task.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Contains("Unauthorized", wizard.Error.Message);
+
+        wizard.ConnectionStatusVisible = true;
+        Assert.Contains("ConnectionStatusVisible", changed);
     }
 }

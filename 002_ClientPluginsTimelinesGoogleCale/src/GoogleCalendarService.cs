@@ -74,7 +74,7 @@ public class GoogleCalendarService
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
     {
-        var service = await GetServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetServiceAsync(timelineKey).ConfigureAwait(false);
 
         var result = await service.GetCalendarListAsync();
 
@@ -92,13 +92,13 @@ public class GoogleCalendarService
             await LoadColors(timelineKey);
         }
 
-        var service = await GetServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetServiceAsync(timelineKey).ConfigureAwait(false);
         return await service.GetCalendarEventsAsync(from, to, calendarIds, CalendarColors).ConfigureAwait(false);
     }
     
     private async Task LoadColors(string timelineKey)
     {
-        var service = await GetServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetServiceAsync(timelineKey).ConfigureAwait(false);
         CalendarColors = await service.GetColorsAsync();
     }
     

@@ -68,7 +68,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				if (_connectionStatusVisible == value)
 					return;
 				_connectionStatusVisible = value;
-				OnPropertyChanged("ConnectionStatusMessageVisible");
+				OnPropertyChanged("ConnectionStatusVisible");
 				OnPropertyChanged("ConnectionStatusMessageProgressVisible");
 			}
 		}
@@ -164,7 +164,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			if (!isNewTimeline)
 			{
 				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["WizardRemoteGoogleCalendarTimelineName"] : State.EditedTimeline.DisplayName;
-				await TryLoadCalendars();
+				try
+				{
+					await TryLoadCalendars();
+				}
+				catch (Exception ex)
+				{
+					Error = ex;
+				}
 			}
 			AuthorizeCommand.CanExecute = isNewTimeline;
 		}
@@ -175,6 +182,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				try
 				{
+					_error = null;
+					OnPropertyChanged("Error");
 					IsRefreshing = true;
 					_cancellationTokenSource = new CancellationTokenSource();
 					ShowCancelButton = true;
@@ -197,7 +206,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			try
 			{
-				await TryLoadCalendars();
+				if (_userCredential != null)
+					await TryLoadCalendars();
 			}
 			catch (Exception ex)
 			{
@@ -262,7 +272,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			google.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["WizardRemoteGoogleCalendarTimelineName"];
 			google.UpdateInterval = TimeSpan.FromMinutes(15.0);
-			var list = CalendarList.Where(v => v.IsChecked).ToArray();
+			var list = (CalendarList ?? new GoogleCalendarListItem[0]).Where(v => v.IsChecked).ToArray();
 			if (!list.Any())
 			{
 				Error = new ArgumentException("ErrorSelectCalendarFromTheListOfAvailableCalendars");
