@@ -164,6 +164,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(appointmentObject);
                         appointmentObject = InvokeMethod(restrictedAppointments, "GetNext", BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(restrictedAppointments);
                     Marshal.ReleaseComObject(appointments);
                     Marshal.ReleaseComObject(folderNameSpaceObject);
                 }
