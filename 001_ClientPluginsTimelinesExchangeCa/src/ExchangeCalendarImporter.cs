@@ -31,7 +31,7 @@ public static class ExchangeCalendarImporter
             if (timeline.Properties.TryGetValue(nameof(timeline.Email), out var userName))
             {
                 var items = ExchangeCalendarService.GetCalendarItems((string)userName, decryptPassword((string)password), from.AddDays(-1), to.AddDays(1));
-                return constructLegacyApiActivitiesList(getNewActivity, getNewGroup, items.ToArray(), @from, to, dayStartShift);
+                return constructLegacyApiActivitiesList(getNewActivity, getNewGroup, items.ToArray(), from, to, dayStartShift);
             }
 
         if (timeline.AccessToken != null)
@@ -81,7 +81,7 @@ public static class ExchangeCalendarImporter
             for (var j = 0; j < items.Length; j++)
             {
                 var item = items[j];
-                if (item.IsAllDay && (@from.GetShiftedTime(dayStartShift) != item.Start.DateTime)) continue;
+                if (item.IsAllDay && (from.GetShiftedTime(dayStartShift) != item.Start.DateTime)) continue;
                 var calendarItemStartEnd = CalendarItemService.GetTimes(item, timeZoneInfo, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
 
                 if (!item.IsAllDay && calendarItemStartEnd == null) continue;
@@ -90,15 +90,14 @@ public static class ExchangeCalendarImporter
                 activity.SourceId = item.Id;
 
                 activity.DisplayName = item.Subject
-                                       + (!string.IsNullOrEmpty(item.Location?.DisplayName) ? " @" + item.Location.DisplayName + "" : "")
+                                       + (!string.IsNullOrEmpty(item.Location?.DisplayName) ? " @" + item.Location.DisplayName : "")
                                        + (item.Categories != null && item.Categories.Count > 0
                                            ? " <" + string.Join(", ", item.Categories) + ">"
                                            : "");
 
-                var event_subject = item.Subject;
                 activity.Group = group;
-                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(event_subject);
-                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(event_subject);
+                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(item.Subject);
+                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(item.Subject);
                 if (item.IsAllDay)
                 {
                     activity.StartTime = from;
@@ -162,23 +161,21 @@ public static class ExchangeCalendarImporter
         {
             var item = items[i];
 
-            if (item.IsAllDayEvent && (@from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime())) continue;
+            if (item.IsAllDayEvent && (from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime())) continue;
             if (!item.IsAllDayEvent && (item.End.ToClockLocalTime() <= from || item.Start.ToClockLocalTime() >= to)) continue;
 
             var activity = getNewActivity();
 
             activity.SourceId = item.ItemId.Id;
             activity.DisplayName = item.Subject
-                                   + (!string.IsNullOrEmpty(item.Location) ? " @" + item.Location + "" : "")
+                                   + (!string.IsNullOrEmpty(item.Location) ? " @" + item.Location : "")
                                    + (item.Categories is { Length : > 0 }
                                        ? " <" + string.Join(", ", item.Categories) + ">"
                                        : "");
 
-            var event_subject = item.Subject;
-
             activity.Group = group;
-            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(event_subject);
-            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(event_subject);
+            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(item.Subject);
+            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(item.Subject);
 
             if (item.IsAllDayEvent)
             {

@@ -18,7 +18,7 @@ public class Office365Authentication
 	{
 		var publicClientApp = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
 			.WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount)
-			.WithRedirectUri("http://localhost")
+			.WithRedirectUri(AuthenticationConstants.ReplyUri)
 			.Build();
 		publicClientApp.UserTokenCache.SetAfterAccess(CacheUpdatedCallback);
 
@@ -42,9 +42,9 @@ public class Office365Authentication
 			}
 
 			var publicClientApp = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
-				.WithRedirectUri("http://localhost")
+				.WithRedirectUri(AuthenticationConstants.ReplyUri)
 				.Build();
-			publicClientApp.UserTokenCache.SetBeforeAccess(CacheUpdatedCallbackTheBeforeAccess);
+			publicClientApp.UserTokenCache.SetBeforeAccess(CacheBeforeAccessCallback);
 			var accounts = await publicClientApp.GetAccountsAsync().ConfigureAwait(false);
 
 			publicClientApp.UserTokenCache.SetAfterAccess(CacheUpdatedCallback);
@@ -65,7 +65,7 @@ public class Office365Authentication
 		}
 	}
 
-	private void CacheUpdatedCallbackTheBeforeAccess(TokenCacheNotificationArgs notification)
+	private void CacheBeforeAccessCallback(TokenCacheNotificationArgs notification)
 	{
 		// Perform deserialization only if the entry exists
 		if (_serializedTokenCache != null)

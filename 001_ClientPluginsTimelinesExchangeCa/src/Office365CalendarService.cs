@@ -34,37 +34,34 @@ public class Office365CalendarService
         DateTime             to,
         ExchangeCalendarTimeline? timeline   = null)
     {
+        await EnsureFreshTokenAsync(timeline).ConfigureAwait(false);
+        Office365CalendarData[] calendarData = await _dataAccessApi.GetCalendars(_credentials.AccessToken).ConfigureAwait(false);
+        string[] selectedCalendars   = timeline?.SelectedCalendars;
+
+        List<Office365CalendarData> result;
+        if (!selectedCalendars.IsNullOrEmpty())
         {
-            await EnsureFreshTokenAsync(timeline).ConfigureAwait(false);
-            Office365CalendarData[] calendarData = await _dataAccessApi.GetCalendars(_credentials.AccessToken).ConfigureAwait(false);
-            string[] selectedCalendars   = timeline?.SelectedCalendars;
+            result                      = calendarData.Where(c => selectedCalendars.Contains(c.Id)).ToList();
+        }
+        else
+        {
+            result                      = calendarData.Where(a => a.IsDefault).ToList();
+        }
 
-            List<Office365CalendarData> result;
-            if (!selectedCalendars.IsNullOrEmpty())
-            {
-                result                      = calendarData.Where(c => selectedCalendars.Contains(c.Id)).ToList();
-            }
-            else
-            {
-                result                      = calendarData.Where(a => a.IsDefault).ToList();
-            }
+        foreach (Office365CalendarData a in result)
+        {
+            yield return new CalendarWithItems(
+                a,
+                await EnumerateCalendarItems(a.Id, from, to).ToArrayAsync());
+        }
 
-            IReadOnlyList<Office365CalendarData> defaultCalendars = result;
-            foreach (Office365CalendarData a in defaultCalendars)
+        async IAsyncEnumerable<CalendarItem> EnumerateCalendarItems(string calendarId, DateTime startTime, DateTime endTime)
+        {
+            await foreach (CalendarItem item in _dataAccessApi
+                               .GetCalendarItemsForCalendar(_credentials.AccessToken, calendarId, startTime, endTime)
+                               .ConfigureAwait(false))
             {
-                yield return new CalendarWithItems(
-                    a,
-                    await EnumerateCalendarItems(a.Id, from, to).ToArrayAsync());
-            }
-
-            async IAsyncEnumerable<CalendarItem> EnumerateCalendarItems(string calendarId, DateTime startTime, DateTime endTime)
-            {
-                await foreach (CalendarItem item in _dataAccessApi
-                                   .GetCalendarItemsForCalendar(_credentials.AccessToken, calendarId, startTime, endTime)
-                                   .ConfigureAwait(false))
-                {
-                    yield return item;
-                }
+                yield return item;
             }
         }
     }
