@@ -64,10 +64,10 @@ public class GoogleCalendarService
             // An ArgumentException from authorization is rethrown as a plain Exception with setup
             // instructions, and the original exception is not attached as inner exception.
             throw new Exception(
-                $"You have to supply google client id and client secret. " +
-                $"Previously this was part of a code, but this was a critical security flaw and we decided to make it more secure. " +
-                $"Please follow Google Calendar Readme.txt for detailed procedure, " +
-                $"or contact support@company.example, and you will be assisted."
+                "You have to supply google client id and client secret. " +
+                "Previously this was part of a code, but this was a critical security flaw and we decided to make it more secure. " +
+                "Please follow Google Calendar Readme.txt for detailed procedure, " +
+                "or contact support@company.example, and you will be assisted."
             );
         }
     }

@@ -138,7 +138,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			get
 			{
-				if (base.State.EditedTimeline == null && _userCredential == null)
+				if (State.EditedTimeline == null && _userCredential == null)
 					return false;
 				return Error == null;
 			}
@@ -150,10 +150,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			_timelineFactory = timelineFactory;
 			_googleCalendarService = googleCalendarService;
-			base.Name = Translation.Current["WizardRemoteGoogleCalendarTimelineName"];
+			Name = Translation.Current["WizardRemoteGoogleCalendarTimelineName"];
 			Title = Translation.Current["WizardRemoteGoogleCalendarTimelineName"];
-			base.HelpTopic = WebTopics.HelpAddGoogleTimeline;
-			AuthorizeCommand = new DelegateCommand(new Action(TryAuthorize));
+			HelpTopic = WebTopics.HelpAddGoogleTimeline;
+			AuthorizeCommand = new DelegateCommand(TryAuthorize);
 			ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
 		}
 
@@ -225,18 +225,18 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		private async Task TryLoadCalendars()
 		{
-			var google = (GoogleCalendarTimeline)State.EditedTimeline;
-			if (google == null)
+			var editedTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
+			if (editedTimeline == null)
 			{
 				CalendarList = await _googleCalendarService.GetCalendarList(_authorizationCacheKey);
 			}
 			else
 			{
-				CalendarList = await _googleCalendarService.GetCalendarList(google.TimelineKey);
-				if (google.CalendarsToShow != null)
-					CalendarList.Each<GoogleCalendarListItem>(v =>
+				CalendarList = await _googleCalendarService.GetCalendarList(editedTimeline.TimelineKey);
+				if (editedTimeline.CalendarsToShow != null)
+					CalendarList.Each(v =>
 					{
-						if (Enumerable.Contains(google.CalendarsToShow, v.Id))
+						if (editedTimeline.CalendarsToShow.Contains(v.Id))
 							v.IsChecked = true;
 					});
 			}
@@ -245,7 +245,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		
 		public override async Task<bool> CanMoveToNextPage()
 		{
-			return await Task.Factory.StartNew<bool>(new Func<bool>(ProcessUserInputOnDispatcher));
+			return await Task.Factory.StartNew(ProcessUserInputOnDispatcher);
 		}
 
 		private bool ProcessUserInputOnDispatcher()
@@ -256,22 +256,22 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		private bool TryProcessUserInput()
 		{
 			ConnectionStatusVisible = false;
-			GoogleCalendarTimeline google;
+			GoogleCalendarTimeline timeline;
 			if (State.EditedTimeline == null)
 			{
 				if (_userCredential == null)
 					return false;
-				google = (GoogleCalendarTimeline) _timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.TimelineTypeName);
-				google.SourceAddress = string.Empty;
-				google.TimelineKey = _authorizationCacheKey;
-				google.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
+				timeline = (GoogleCalendarTimeline) _timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.TimelineTypeName);
+				timeline.SourceAddress = string.Empty;
+				timeline.TimelineKey = _authorizationCacheKey;
+				timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 			}
 			else
 			{
-				google = (GoogleCalendarTimeline) State.EditedTimeline;
+				timeline = (GoogleCalendarTimeline) State.EditedTimeline;
 			}
-			google.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["WizardRemoteGoogleCalendarTimelineName"];
-			google.UpdateInterval = TimeSpan.FromMinutes(15.0);
+			timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["WizardRemoteGoogleCalendarTimelineName"];
+			timeline.UpdateInterval = TimeSpan.FromMinutes(15.0);
 			var list = (CalendarList ?? new GoogleCalendarListItem[0]).Where(v => v.IsChecked).ToArray();
 			if (!list.Any())
 			{
@@ -279,11 +279,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				ConnectionStatusVisible = true;
 				return false;
 			}
-			google.CalendarsToShow = list.Select(v => v.Id).ToArray();
+			timeline.CalendarsToShow = list.Select(v => v.Id).ToArray();
 			if (State.EditedTimeline == null)
-				State.AddTimeline(google);
+				State.AddTimeline(timeline);
 			else
-				State.UpdateTimeline(google);
+				State.UpdateTimeline(timeline);
 			return true;
 		}
 
