@@ -96,7 +96,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     var restrictedAppointments = InvokeMethod(appointments, "Restrict", BindingFlags.InvokeMethod, filter);
                     var appointmentObject = InvokeMethod(restrictedAppointments, "GetFirst", BindingFlags.InvokeMethod);
-                    var ss = new Dictionary<string, Group>();
+                    var groupsBySubject = new Dictionary<string, Group>();
                     while (appointmentObject != null)
                     {
                         var start = (DateTime)InvokeMethod(appointmentObject, "Start", BindingFlags.GetProperty);
@@ -115,7 +115,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                             var activity = getNewActivity();
                             activity.SourceId = entryId;
-                            activity.DisplayName = title + (!string.IsNullOrEmpty(location) ? " @" + location + "" : "");
+                            activity.DisplayName = title + (!string.IsNullOrEmpty(location) ? " @" + location : "");
                             var categories = InvokeMethod(appointmentObject, "Categories", BindingFlags.GetProperty).ToString();
                             if (useCategories)
                             {
@@ -123,16 +123,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             }
                             else
                             {
-                                var gtext = title;
-                                if (!ss.ContainsKey(gtext.ToLower())) {
+                                if (!groupsBySubject.ContainsKey(title.ToLower())) {
                                     var group = getNewGroup();
-                                    group.DisplayName = gtext;
+                                    group.DisplayName = title;
                                     group.DisplayKey = group.DisplayName;
-                                    group.Color = RandomColorGenerator.GetRandomColor(gtext);
-                                    group.SourceId = gtext;
-                                    ss.Add(gtext.ToLower(), group);
+                                    group.Color = RandomColorGenerator.GetRandomColor(title);
+                                    group.SourceId = title;
+                                    groupsBySubject.Add(title.ToLower(), group);
                                 }
-                                activity.Group = ss[gtext.ToLower()];
+                                activity.Group = groupsBySubject[title.ToLower()];
                             }
                             string tooltip = !string.IsNullOrEmpty(organizer) || !string.IsNullOrEmpty(description)
                                 ? !string.IsNullOrEmpty(organizer)
@@ -142,9 +141,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                       : description
                                 : "";
                             activity.TooltipDescription = tooltip;
-                            var tooltipDescription = tooltip;
-                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, tooltipDescription);
-                            activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, tooltipDescription);
+                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltip);
+                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltip);
 
                             if (isAllDay)
                             {
@@ -222,10 +220,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         folders.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(basePath) ? name.ToString() : (basePath + " / " + (name == null ? null : name.ToString())), Id = entryId.ToString() });
                     }
 
-                    var floder2 = InvokeMethod(subFolder, "Folders", BindingFlags.GetProperty);
+                    var subFolders = InvokeMethod(subFolder, "Folders", BindingFlags.GetProperty);
                     if (((int)type) == 1 /*olAppointmentItem*/ || depth <= 1)
-                        RecursiveAddFolders(folders, string.IsNullOrEmpty(basePath) ? name.ToString() : (basePath + " / " + (name == null ? null : name.ToString())), floder2, depth + 1);
-                    Marshal.ReleaseComObject(floder2);
+                        RecursiveAddFolders(folders, string.IsNullOrEmpty(basePath) ? name.ToString() : (basePath + " / " + (name == null ? null : name.ToString())), subFolders, depth + 1);
+                    Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception ex)
                 {
