@@ -13,7 +13,6 @@ namespace Plugins.CustomTitle
     public class CustomTitleFileWatcher
     {
         private readonly object synchRoot = new Object();
-        private EventHandler changed;
         private FileSystemWatcher fileDirectoryWatcher;
         private FileSystemWatcher fileWatcher;
         private readonly string watchingFilePath;
@@ -24,31 +23,7 @@ namespace Plugins.CustomTitle
         /// <summary>
         /// Событие, возникающее после изменения файла или его перезаписи. 
         /// </summary>
-        public event EventHandler Changed
-        {
-            add
-            {
-                EventHandler previous;
-                EventHandler current = this.changed;
-                do
-                {
-                    previous = current;
-                    EventHandler combined = (EventHandler)Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref this.changed, combined, previous);
-                } while (previous != current);
-            }
-            remove
-            {
-                EventHandler previous;
-                EventHandler current = this.changed;
-                do
-                {
-                    previous = current;
-                    EventHandler removed = (EventHandler)Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref this.changed, removed, previous);
-                } while (previous != current);
-            }
-        }
+        public event EventHandler Changed = delegate { };
 
         /// <summary>
         /// Создать экземпляр <see cref="CustomTitleFileWatcher" />.
@@ -56,7 +31,6 @@ namespace Plugins.CustomTitle
         /// <param name="path">Путь отслеживаемого в файла.</param>
         public CustomTitleFileWatcher(string path)
         {
-            this.changed += delegate { };
             this.watchingFilePath = path;
             this.directoryPath = Path.GetDirectoryName(path);
             this.containingDirectoryPath = Path.GetDirectoryName(this.directoryPath);
@@ -151,8 +125,7 @@ namespace Plugins.CustomTitle
             }
 
             bool watchingFileIsRenamed = string.Compare(eventArgs.OldFullPath, this.watchingFilePath, StringComparison.OrdinalIgnoreCase) == 0;
-            bool desiredFileRenamed = watchingFileIsRenamed;
-            if (desiredFileRenamed)
+            if (watchingFileIsRenamed)
             {
                 this.RaiseChanged();
             }
@@ -160,7 +133,7 @@ namespace Plugins.CustomTitle
 
         private void RaiseChanged()
         {
-            this.changed(this, EventArgs.Empty);
+            this.Changed(this, EventArgs.Empty);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Plugins.CustomTitle
     {
         readonly CustomTitleRetreiver customTitleRetreiver;
         readonly JumpListRecentFileRetriever jumpListRecentFileRetriever;
-        readonly IDisposable cancellationToken;
+        readonly IDisposable settingsSubscription;
 
         public CustomTitlePlugin(GlobalAppSettings appSettings, JumpListRecentFileRetriever jumpListRecentFileRetriever,
             CustomTitleRetreiver customTitleRetreiver)
@@ -21,7 +21,7 @@ namespace Plugins.CustomTitle
             this.customTitleRetreiver = customTitleRetreiver;
             IGlobalAppSettingsSnapshot settings = appSettings.GetSnapshot();
             OnSettingsChanged(settings);
-            cancellationToken = appSettings.SafeSubscribe(OnSettingsChanged);
+            settingsSubscription = appSettings.SafeSubscribe(OnSettingsChanged);
             MigrateFromDataDir(Path.Combine(settings.DataDir(), "title-analyzer.rules"),
             customTitleRetreiver.GetLocalRulesFilePath());
             MigrateToDataDir(customTitleRetreiver.GetLocalRulesFilePath());
@@ -29,8 +29,8 @@ namespace Plugins.CustomTitle
 
         void OnSettingsChanged(IGlobalAppSettingsSnapshot settings)
         {
-            bool? shouldOverrideFileDetectionByPausingJumpListsForProfile = settings.Get<bool?>("custom_titles_jump_list_toggle");
-            jumpListRecentFileRetriever.SetIsEnabled(shouldOverrideFileDetectionByPausingJumpListsForProfile ?? false);
+            bool? isJumpListEnabled = settings.Get<bool?>("custom_titles_jump_list_toggle");
+            jumpListRecentFileRetriever.SetIsEnabled(isJumpListEnabled ?? false);
         }
 
         void MigrateFromDataDir(string dataDirFilePath, string assemblyDirFilePath)
@@ -97,7 +97,7 @@ namespace Plugins.CustomTitle
 
         public void Dispose()
         {
-            cancellationToken.Dispose();
+            settingsSubscription.Dispose();
             customTitleRetreiver.Dispose();
         }
     }

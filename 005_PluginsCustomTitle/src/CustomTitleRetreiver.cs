@@ -263,9 +263,9 @@ namespace Plugins.CustomTitle
                     .Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(line => !line.StartsWith(Constants.CommentSign) &&
                         line.IndexOfAny(new[] { Constants.Delimiter }) > 0)
-                    .Select(lien =>
+                    .Select(line =>
                     {
-                        var items = lien.Split(Constants.Delimiter);
+                        var items = line.Split(Constants.Delimiter);
                         return new RuleEntry()
                         {
                             ProcessName = items[ProcessNameIndex].Trim(),

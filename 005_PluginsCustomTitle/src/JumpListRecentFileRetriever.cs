@@ -33,7 +33,7 @@ public class JumpListRecentFileRetriever
     EnsureInitialized();
   }
 
-  private (string? title, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
+  private (string? applicationId, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
     string applicationNamePartToMatch)
   {
     CheckAutomaticDestinations();
@@ -42,12 +42,12 @@ public class JumpListRecentFileRetriever
       automaticDestinationsCache.Values.ToArray());
   }
 
-  private (string? title, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
+  private (string? applicationId, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
     AutomaticDestinationWithTimestamp oldestDestinationUpdate,
     string applicationNamePartToMatch)
   {
     CheckAutomaticDestinations(oldestDestinationUpdate);
-    (string? title, string? filePath, DateTimeOffset? timestamp) modifiedDocumentWithTitle =
+    (string? applicationId, string? filePath, DateTimeOffset? timestamp) modifiedDocumentWithTitle =
       GetMostRecentlyModifiedDocumentWithTitle(
         applicationNamePartToMatch,
         oldestDestinationUpdate);
@@ -68,12 +68,12 @@ public class JumpListRecentFileRetriever
       try
       {
         AutomaticDestinationWithTimestamp? lastUpdate = GetLastOldestDestinationUpdate(windowHandle);
-        (string? title, string? filePath, DateTimeOffset? timestamp) document = lastUpdate is null
+        (string? applicationId, string? filePath, DateTimeOffset? timestamp) document = lastUpdate is null
           ? GetMostRecentlyModifiedDocumentWithTitle(applicationNamePartToMatch)
           : GetMostRecentlyModifiedDocumentWithTitle(lastUpdate, applicationNamePartToMatch);
         if (document.IsNull())
           return (null, true);
-        lruCache.Set(windowHandle, document.title!);
+        lruCache.Set(windowHandle, document.applicationId!);
         return (document.filePath, document.timestamp > Clock.System.Now.Subtract(newJumpListsAgeLimit));
       }
       catch (Exception ex)
@@ -90,43 +90,31 @@ public class JumpListRecentFileRetriever
     return file is null ? null : automaticDestinationsCache.GetValueOrDefault(file);
   }
 
-  private (string? title, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
+  private (string? applicationId, string? filePath, DateTimeOffset? timestamp) GetMostRecentlyModifiedDocumentWithTitle(
     string applicationNamePartToMatch,
     params AutomaticDestinationWithTimestamp?[] oldestAllowedDestinationUpdates)
   {
-    (string title, string file, DateTimeOffset timestamp, string applicationId)?[] array = oldestAllowedDestinationUpdates
+    (string path, string file, DateTimeOffset timestamp, string applicationId)?[] entries = oldestAllowedDestinationUpdates
       .SelectMany(d => d!.AutomaticDestination.DestListEntries.Select(e => new
       {
         destListEntry = e,
         applicationId = d.AutomaticDestination.AppId.AppId
-      })).Where(anon => anon.destListEntry.Path.Contains(applicationNamePartToMatch, StringComparison.OrdinalIgnoreCase)).Select(anon =>
+      })).Where(entry => entry.destListEntry.Path.Contains(applicationNamePartToMatch, StringComparison.OrdinalIgnoreCase)).Select(entry =>
       {
         try
         {
-          return (anon.destListEntry.Path, Path.GetFileName(anon.destListEntry.Path), anon.destListEntry.LastModified,
-            anon.applicationId);
+          return (entry.destListEntry.Path, Path.GetFileName(entry.destListEntry.Path), entry.destListEntry.LastModified,
+            entry.applicationId);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-          return ((string path, string file, DateTimeOffset lastModified, string applicationId)?)null;
+          return ((string path, string file, DateTimeOffset timestamp, string applicationId)?)null;
         }
-      }).Where(t => t is not null).OrderByDescending(t => t!.Value.Item3).ToArray();
-    (string title, string file, DateTimeOffset timestamp, string applicationId)? nullable = array.FirstOrDefault(t =>
+      }).Where(t => t is not null).OrderByDescending(t => t!.Value.timestamp).ToArray();
+    (string path, string file, DateTimeOffset timestamp, string applicationId)? mostRecent = entries.FirstOrDefault(t =>
       IsDirectChild(t!.Value.file, applicationNamePartToMatch));
-    string? valueOrDefault1 = nullable?.applicationId;
-    string? valueOrDefault2 = nullable?.title;
-    DateTimeOffset? nullable1;
-    if (!nullable.HasValue)
-    {
-      nullable1 = new DateTimeOffset?();
-    }
-    else
-    {
-      (string title, string file, DateTimeOffset timestamp, string applicationId)? valueOrDefault3 = nullable;
-      nullable1 = new DateTimeOffset?(valueOrDefault3.GetValueOrDefault().timestamp);
-    }
 
-    return (valueOrDefault1, valueOrDefault2, nullable1);
+    return (mostRecent?.applicationId, mostRecent?.path, mostRecent?.timestamp);
   }
 
   internal static bool IsDirectChild(string? fileName, string applicationNamePartToMatch)
@@ -135,17 +123,17 @@ public class JumpListRecentFileRetriever
       return false;
     if (!fileName.StartsWith(applicationNamePartToMatch, StringComparison.OrdinalIgnoreCase))
       return false;
-    string str = fileName.Substring(applicationNamePartToMatch.Length);
-    if (str.StartsWith("-") && str.LastIndexOf(' ') == str.IndexOf(' '))
+    string rest = fileName.Substring(applicationNamePartToMatch.Length);
+    if (rest.StartsWith("-") && rest.LastIndexOf(' ') == rest.IndexOf(' '))
     {
       return true;
     }
-    return str == string.Empty;
+    return rest == string.Empty;
   }
 
-  private bool OlderThanOfInterest(AutomaticDestinationWithTimestamp ajl)
+  private bool OlderThanOfInterest(AutomaticDestinationWithTimestamp destination)
   {
-    return ajl.Timestamp < Clock.System.DateTimeToday().Subtract(ageLimit);
+    return destination.Timestamp < Clock.System.DateTimeToday().Subtract(ageLimit);
   }
 
   private bool NewerThanOfInterest(JumpListFileInfo fileInfo)
@@ -158,26 +146,23 @@ public class JumpListRecentFileRetriever
   {
     JumpListFileInfo[] sourceInformation =
       GetSourceInformation(list?.AutomaticDestination.SourceFile);
-    foreach (JumpListFileInfo p in sourceInformation)
+    foreach (JumpListFileInfo fileInfo in sourceInformation)
     {
       AutomaticDestinationWithTimestamp? withTimestamp =
-        automaticDestinationsCache.GetValueOrDefault(p.FileName);
-      if (withTimestamp != null && p.LastWriteTime <= withTimestamp.Timestamp)
+        automaticDestinationsCache.GetValueOrDefault(fileInfo.FileName);
+      if (withTimestamp != null && fileInfo.LastWriteTime <= withTimestamp.Timestamp)
         continue;
       AutomaticDestination automaticDestination =
-        JumpList.JumpList.LoadAutoJumplist(p.FilePath);
-      automaticDestinationsCache[p.FileName] = new AutomaticDestinationWithTimestamp(
+        JumpList.JumpList.LoadAutoJumplist(fileInfo.FilePath);
+      automaticDestinationsCache[fileInfo.FileName] = new AutomaticDestinationWithTimestamp(
         automaticDestination,
-        p.LastWriteTime);
+        fileInfo.LastWriteTime);
     }
 
-    string[] array = automaticDestinationsCache.Values.Where(OlderThanOfInterest)
+    string[] outdatedAppIds = automaticDestinationsCache.Values.Where(OlderThanOfInterest)
       .Select(d => d.AutomaticDestination.AppId.AppId).ToArray();
-    for (int index = 0; index < array.Length; ++index)
-    {
-      string appId = array[index];
+    foreach (string appId in outdatedAppIds)
       automaticDestinationsCache.Remove(appId);
-    }
   }
 
   private JumpListFileInfo[] GetSourceInformation(string? updatedFilePath)
@@ -185,8 +170,7 @@ public class JumpListRecentFileRetriever
     if (updatedFilePath != null)
     {
       var fileInfo = new FileInfo(updatedFilePath);
-      JumpListFileInfo jumpListFileInfo = JumpListFileInfo.Create(updatedFilePath, fileInfo.LastWriteTime);
-      return new JumpListFileInfo[1] { jumpListFileInfo };
+      return new[] { JumpListFileInfo.Create(updatedFilePath, fileInfo.LastWriteTime) };
     }
 
     return new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -210,11 +194,10 @@ public class JumpListRecentFileRetriever
   {
     ageLimit = TimeSpan.FromDays(7.0);
     newJumpListsAgeLimit = TimeSpan.FromHours(7.0);
-    additionalFileFormats = new string[2] { "f01b4d95cf55d32a", "f01b4d95cf55d32b" };
+    additionalFileFormats = new[] { "f01b4d95cf55d32a", "f01b4d95cf55d32b" };
     automaticDestinationsCache =
       new Dictionary<string, AutomaticDestinationWithTimestamp>();
-    TimeSpan? valueExpirationTime = new TimeSpan?(TimeSpan.FromHours(1.0));
-    lruCache = new LruCache<int, string>(new int?(20), valueExpirationTime);
+    lruCache = new LruCache<int, string>(20, TimeSpan.FromHours(1.0));
     lockObject = new object();
   }
 
@@ -248,8 +231,8 @@ public class JumpListRecentFileRetriever
 
 internal static class DocumentWithTitleExtensions
 {
-  public static bool IsNull(this (string? title, string? filePath, DateTimeOffset? timestamp) document)
+  public static bool IsNull(this (string? applicationId, string? filePath, DateTimeOffset? timestamp) document)
   {
-    return document.title is null && document.filePath is null && document.timestamp is null;
+    return document.applicationId is null && document.filePath is null && document.timestamp is null;
   }
 }

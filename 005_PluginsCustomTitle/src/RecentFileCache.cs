@@ -5,12 +5,12 @@ namespace Plugins.CustomTitle;
 
 public class RecentFileCache
 {
-  private RecentFileCache.DocumentCacheEntry? cache;
+  private DocumentCacheEntry? cache;
   public int _retryCount;
 
   public void Cache(ApplicationInfo applicationInfo, DocumentInfo? documentInfo)
   {
-    cache = new RecentFileCache.DocumentCacheEntry(applicationInfo, documentInfo, DocumentCacheOption.Uri);
+    cache = new DocumentCacheEntry(applicationInfo, documentInfo, DocumentCacheOption.Uri);
   }
 
   public DocumentInfo? GetOrClearFromCache(ApplicationInfo applicationInfo)
@@ -20,7 +20,7 @@ public class RecentFileCache
     if (cache.MatchesApplication(applicationInfo))
       return cache.Document;
     cache = null;
-    this._retryCount = 0;
+    _retryCount = 0;
     return null;
   }
 
@@ -29,10 +29,10 @@ public class RecentFileCache
     if (incrementCounter)
     {
       cache = null;
-      ++this._retryCount;
+      ++_retryCount;
     }
 
-    return this._retryCount > 7;
+    return _retryCount > 7;
   }
 
   internal class DocumentCacheEntry : DocumentCache
