@@ -217,12 +217,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     if (((int)type) == 1 /*olAppointmentItem*/)
                     {
                         var entryId = InvokeMethod(subFolder, "EntryID", BindingFlags.GetProperty);
-                        folders.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(basePath) ? name.ToString() : (basePath + " / " + (name == null ? null : name.ToString())), Id = entryId.ToString() });
+                        folders.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(basePath) ? name.ToString() : (basePath + " / " + name?.ToString()), Id = entryId.ToString() });
                     }
 
                     var subFolders = InvokeMethod(subFolder, "Folders", BindingFlags.GetProperty);
                     if (((int)type) == 1 /*olAppointmentItem*/ || depth <= 1)
-                        RecursiveAddFolders(folders, string.IsNullOrEmpty(basePath) ? name.ToString() : (basePath + " / " + (name == null ? null : name.ToString())), subFolders, depth + 1);
+                        RecursiveAddFolders(folders, string.IsNullOrEmpty(basePath) ? name.ToString() : (basePath + " / " + name?.ToString()), subFolders, depth + 1);
                     Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception ex)
